@@ -1,0 +1,57 @@
+using System.Globalization;
+
+namespace ThunderScreen.Logic.Devices;
+
+public enum AudioFlow
+{
+    Render = 0,
+    Capture = 1
+}
+
+/// <summary>
+/// Values mirror the Windows endpoint state bits, so a raw state mask can be cast directly.
+/// </summary>
+[Flags]
+public enum AudioDeviceState
+{
+    Active = 0x00000001,
+    Disabled = 0x00000002,
+    NotPresent = 0x00000004,
+    Unplugged = 0x00000008
+}
+
+/// <summary>Immutable MMDevice endpoint identification and classification.</summary>
+public sealed record AudioDeviceInfo(
+    string Id,
+    string Name,
+    AudioFlow Flow,
+    AudioDeviceState State)
+{
+    public Guid? ContainerId { get; init; }
+
+    public bool IsDefault { get; init; }
+
+    public bool IsDefaultCommunications { get; init; }
+
+    /// <summary>
+    /// Uses HasFlag so a state combining Active with other bits still counts as active.
+    /// </summary>
+    public bool IsActive => State.HasFlag(AudioDeviceState.Active);
+}
+
+/// <summary>Immutable WASAPI mix-format classification.</summary>
+public sealed record AudioMixFormat(
+    int SampleRate,
+    int Channels,
+    int BitsPerSample,
+    string Encoding)
+{
+    public override string ToString()
+    {
+        var culture = CultureInfo.InvariantCulture;
+        // Invariant culture keeps the rate free of group separators, e.g. "48000 Hz · 2 ch ·
+        // 32-bit float".
+        return string.Create(culture,
+            $"{SampleRate} Hz · {Channels} ch · {BitsPerSample}-bit {Encoding}");
+    }
+}

@@ -1,0 +1,11 @@
+namespace ThunderScreen.Logic.Settings;
+
+/// <summary>
+/// Customisable hotkeys (USER-2, A-11). Defaults to <see cref="KeyBinding.DefaultFullscreen"/>.
+/// </summary>
+public sealed record HotkeySettings
+{
+    /// <summary>Fullscreen/windowed toggle.</summary>
+    public KeyBinding ToggleFullscreen { get; init; } =
+        KeyBinding.DefaultFullscreen;
+}

@@ -1,0 +1,16 @@
+namespace ThunderScreen.Logic.Settings;
+
+/// <summary>Persisted video-device selection and chosen format.</summary>
+public sealed record VideoSettings
+{
+    /// <summary>
+    /// Stable device id; <see cref="DeviceName"/> helps when the id is gone.
+    /// </summary>
+    public string? DeviceId { get; init; }
+
+    /// <summary>Display name at the time the id was saved — informational only.</summary>
+    public string? DeviceName { get; init; }
+
+    /// <summary>The chosen format.</summary>
+    public FormatSettings Format { get; init; } = new();
+}

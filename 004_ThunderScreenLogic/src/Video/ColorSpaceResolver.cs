@@ -1,0 +1,85 @@
+namespace ThunderScreen.Logic.Video;
+
+/// <summary>
+/// Combina o espaço de cor declarado pelo driver com a escolha do utilizador. Pura:
+/// recebe o formato e a escolha, devolve o espaço efetivo e a justificação.
+///
+/// A justificação conta o percurso inteiro — «matriz declarada» não é a mesma coisa que
+/// «não declarado, inferido por altura». Assim a UI nunca diz «BT.709» como declarado
+/// quando, na verdade, ficou por adivinhar.
+/// </summary>
+public static class ColorSpaceResolver
+{
+    /// <summary>
+    /// Limiar a partir do qual um sinal é tratado como HD: 720 linhas, ou seja, 720p.
+    /// </summary>
+    public const int HdMinHeight = 720;
+
+    /// <summary>Resolve o espaço efetivo, com a justificação de cada decisão.</summary>
+    public static EffectiveColorSpace Resolve(VideoFormat format, ColorMatrixSetting matrixSetting, ColorRangeSetting rangeSetting)
+    {
+        // Manual matrix and range settings override whatever the driver declares. In automatic
+        // mode, the reason text records which path was taken.
+        ArgumentNullException.ThrowIfNull(format);
+
+        // Height 720 counts as HD, and 719 counts as SD. Width plays no part.
+        var hd = format.Height >= HdMinHeight;
+
+        // This never yields Unspecified, because an undeclared matrix is always replaced by a
+        // guess based on height.
+        var (matrix, matrixReason) = matrixSetting switch
+        {
+            ColorMatrixSetting.Bt709 => (ColorMatrix.Bt709, "matrix: manual BT.709"),
+            ColorMatrixSetting.Bt601 => (ColorMatrix.Bt601, "matrix: manual BT.601"),
+
+            // Automático: sem declaração, infere pela altura; BT.601 declarado em HD é tratado
+            // como BT.709; qualquer outra declaração é respeitada.
+            _ => format.Matrix switch
+            {
+                ColorMatrix.Unspecified => hd
+                    ? (ColorMatrix.Bt709, "matrix: undeclared, HD → BT.709")
+                    : (ColorMatrix.Bt601, "matrix: undeclared, SD → BT.601"),
+                ColorMatrix.Bt601 when hd => (ColorMatrix.Bt709, "matrix: device declares BT.601 on HD (UVC default), using BT.709"),
+                var declared => (declared, "matrix: declared by device"),
+            },
+        };
+
+        // Any declared range other than Full or Limited falls to Limited, the same as an
+        // undeclared one.
+        var (range, rangeReason) = rangeSetting switch
+        {
+            ColorRangeSetting.Limited => (ColorRange.Limited, "range: manual limited"),
+            ColorRangeSetting.Full => (ColorRange.Full, "range: manual full"),
+            _ => format.Range switch
+            {
+                ColorRange.Full => (ColorRange.Full, "range: declared full"),
+                ColorRange.Limited => (ColorRange.Limited, "range: declared limited"),
+                _ => (ColorRange.Limited, "range: undeclared → limited"),
+            },
+        };
+
+        // Example: "matrix: undeclared, HD → BT.709; range: undeclared → limited".
+        return new EffectiveColorSpace(matrix, range, $"{matrixReason}; {rangeReason}");
+    }
+}
+
+/// <summary>O espaço de cor efetivo e o percurso que produziu essa escolha.</summary>
+public readonly record struct EffectiveColorSpace(ColorMatrix Matrix, ColorRange Range, string Reason)
+{
+    /// <summary>Forma curta, para a UI. Exemplos: «BT.709 · Limited».</summary>
+    public string Describe()
+    {
+        // Matrices without a label here show as "?".
+        var matrix = Matrix switch
+        {
+            ColorMatrix.Bt709 => "BT.709",
+            ColorMatrix.Bt601 => "BT.601",
+            ColorMatrix.Bt2020_10 or ColorMatrix.Bt2020_12 => "BT.2020",
+            ColorMatrix.Smpte240M => "SMPTE 240M",
+            _ => "?",
+        };
+
+        // Every range other than Full is shown as "Limited".
+        return $"{matrix} · {(Range == ColorRange.Full ? "Full" : "Limited")}";
+    }
+}
