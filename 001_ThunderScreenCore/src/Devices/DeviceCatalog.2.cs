@@ -47,7 +47,7 @@ public interface IDeviceCatalog
     /// Pairs a capture video device with the audio input of the same physical device, which lets
     /// its sound follow its picture.
     /// </summary>
-    DevicePairing FindPairedAudioInput(VideoDeviceInfo video);
+    DevicePairing? FindPairedAudioInput(VideoDeviceInfo video);
 
     EnumerationResult<VideoFormat> GetFormats(VideoDeviceInfo video);
 }

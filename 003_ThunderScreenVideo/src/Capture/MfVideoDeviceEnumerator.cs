@@ -226,10 +226,10 @@ public sealed class MfVideoDeviceEnumerator : IVideoDeviceEnumerator
         // Raw MF enum values are cast straight through; unknown values are kept as they are.
         ColorMatrix matrix = type.GetUInt32(MediaTypeAttributeKeys.YuvMatrix, out uint matrixValue).Success
             ? (ColorMatrix)matrixValue
-            : ColorMatrix.Unspecified;
+            : ColorMatrix.Unknown;
         ColorRange range = type.GetUInt32(MediaTypeAttributeKeys.VideoNominalRange, out uint rangeValue).Success
             ? (ColorRange)rangeValue
-            : ColorRange.Unspecified;
+            : ColorRange.Unknown;
         (uint paNum, uint paDen) = ReadPair(type, MediaTypeAttributeKeys.PixelAspectRatio);
 
         return new VideoFormat((int)width, (int)height, new FrameRate(numerator, denominator),

@@ -661,7 +661,7 @@ internal sealed class D3DRenderer : IDisposable
                 // AllowTearing is passed only with sync interval 0, only when the device supports
                 // tearing and only while fullscreen. Present rejects that flag outside those
                 // conditions.
-                var result = _live.PresentMode == PresentMode.Vsync
+                var result = _live.PresentMode == PresentMode.VSync
                     ? _swapChain!.Present(1, PresentFlags.None)
                     : _swapChain!.Present(0, _gpu.TearingSupported && _window.IsFullscreen ? PresentFlags.AllowTearing : PresentFlags.None);
                 if (result.Failure)

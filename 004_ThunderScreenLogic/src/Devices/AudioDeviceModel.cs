@@ -2,22 +2,13 @@ using System.Globalization;
 
 namespace ThunderScreen.Logic.Devices;
 
+/// <summary>
+/// Values mirror the Windows data-flow values; a capture endpoint is an input, a render endpoint an output.
+/// </summary>
 public enum AudioFlow
 {
     Render = 0,
     Capture = 1
-}
-
-/// <summary>
-/// Values mirror the Windows endpoint state bits, so a raw state mask can be cast directly.
-/// </summary>
-[Flags]
-public enum AudioDeviceState
-{
-    Active = 0x00000001,
-    Disabled = 0x00000002,
-    NotPresent = 0x00000004,
-    Unplugged = 0x00000008
 }
 
 /// <summary>Immutable MMDevice endpoint identification and classification.</summary>

@@ -3,6 +3,9 @@ using System;
 namespace ThunderScreen.Logic.Devices;
 
 /// <summary>Состояния конечной точки Windows.</summary>
+/// <remarks>
+/// Values mirror the Windows endpoint state bits, so a raw state mask can be cast directly.
+/// </remarks>
 [Flags]
 public enum AudioDeviceState
 {

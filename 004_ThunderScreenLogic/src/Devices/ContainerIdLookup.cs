@@ -8,4 +8,7 @@ public sealed record ContainerIdLookup(Guid? ContainerId, string Method, IReadOn
 {
     /// <summary>The <see cref="Method"/> value used when no container ID could be resolved.</summary>
     public const string MethodNone = "none";
+
+    /// <summary>Whether a container ID was resolved.</summary>
+    public bool Found => ContainerId is not null;
 }

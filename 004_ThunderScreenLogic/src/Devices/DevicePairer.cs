@@ -35,7 +35,7 @@ public static class DevicePairer
 
         // Input endpoints only, active ones first.
         List<AudioDeviceInfo> captureFirst = [.. audioInputs
-            .Where(a => a.Flow == AudioFlow.Input)
+            .Where(a => a.Flow == AudioFlow.Capture)
             .OrderByDescending(a => a.IsActive)];
 
         // Sentinel or missing containers are skipped, because Windows gives the same placeholder

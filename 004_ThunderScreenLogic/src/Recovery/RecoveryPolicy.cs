@@ -9,14 +9,25 @@ namespace ThunderScreen.Logic.Recovery;
 /// </remarks>
 public enum PipelineFailure
 {
-    /// <summary>Unclassified — decided from the HRESULT.</summary>
-    Unknown,
+    /// <summary>The device or renderer failed, unclassified — decided from the HRESULT.</summary>
+    DeviceLost,
 
     /// <summary>The source format changed mid-stream: restart the pipeline.</summary>
     FormatChanged,
 
     /// <summary>The graphics adapter changed: recreate the GPU resources.</summary>
     AdapterChanged,
+}
+
+/// <summary>
+/// Fail is the first member and so the default value.
+/// </summary>
+public enum RecoveryAction
+{
+    Fail,
+    WaitForDevice,
+    RestartPipeline,
+    RecreateGpu
 }
 
 /// <summary>

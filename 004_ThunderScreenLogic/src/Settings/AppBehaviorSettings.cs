@@ -3,6 +3,10 @@ namespace ThunderScreen.Logic.Settings;
 /// <summary>
 /// Comportamiento global de la aplicación.
 /// </summary>
+/// <remarks>
+/// Startup behaviour flags plus the UI language, stored under the camel-cased "app" key of the
+/// settings file.
+/// </remarks>
 public sealed record AppBehaviorSettings
 {
     /// <summary>Arranca la proyección automáticamente.</summary>

@@ -8,6 +8,10 @@ public sealed record AppSettings
     /// </summary>
     public const int CurrentVersion = 1;
 
+    /// <summary>
+    /// Schema version of the saved file; each section below serializes as a nested camel-cased JSON
+    /// object.
+    /// </summary>
     public int Version { get; init; } = CurrentVersion;
     /// <summary>
     /// Each group starts from its defaults, so a missing section still yields usable settings.

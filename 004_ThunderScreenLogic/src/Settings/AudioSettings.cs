@@ -1,28 +1,89 @@
+using System;
 using System.Collections.Generic;
 using ThunderScreen.Logic.Audio;
 
 namespace ThunderScreen.Logic.Settings;
 
-public record AudioSettings
+/// <summary>
+/// Audio device + behaviour settings (USER-6, Spec 03 A-10). Device IDs are persisted
+/// and re-matched by ID **and** friendly name at startup; unavailable devices degrade
+/// to the default (STREAM-BE-12, Spec 15).
+/// </summary>
+public sealed record AudioSettings
 {
-    public string? InputId { get; init; }
-    public string? InputName { get; init; }
-    public bool InputFollowsVideo { get; init; }
-    public string? OutputId { get; init; }
-    public string? OutputName { get; init; }
     /// <summary>
+    /// Key used when no output id is known, so a null id and the default output share one offset
+    /// entry.
+    /// </summary>
+    public const string DefaultOutputKey = "default";
+
+    /// <summary>Capture device id; null = derive from the video input (follow-video default).</summary>
+    public string? InputId { get; init; }
+
+    /// <summary>Friendly name of the selected input (for fallback matching by name).</summary>
+    public string? InputName { get; init; }
+
+    /// <summary>
+    /// Default: route capture audio from the input that is connected to the current
+    /// video input (or only input) — Audio runtime rev 7, USER-6.
+    /// </summary>
+    public bool InputFollowsVideo { get; init; } = true;
+
+    /// <summary>Playback device id; null = default output.</summary>
+    public string? OutputId { get; init; }
+
+    /// <summary>Friendly name of the selected output (for fallback matching by name).</summary>
+    public string? OutputName { get; init; }
+
+    /// <summary>Legacy session volume scalar; retained only to preserve older files.</summary>
+    /// <remarks>
     /// Volume, gain in decibels and balance are stored separately, so muting never overwrites the
     /// saved volume.
-    /// </summary>
-    public double Volume { get; init; }
-    public bool Muted { get; init; }
-    public double GainDb { get; init; }
-    public double Balance { get; init; }
-    public bool Mono { get; init; }
-    public AudioBufferProfile BufferProfile { get; init; }
+    /// </remarks>
+    public double Volume { get; init; } = 0.8;
+
     /// <summary>
+    /// Legacy session mute flag; retained only to preserve older files and avoid
+    /// rewriting mute state into the pass-through DSP gain (STREAM-BE-31).
+    /// </summary>
+    public bool Muted { get; init; }
+
+    /// <summary>DSP gain in dB applied to PCM before the ring (§03 9.4). Clamped to 0–12 dB on load; no auto-gain (STREAM-BE-31).</summary>
+    public double GainDb { get; init; }
+
+    /// <summary>Stereo balance: −1 = left, 0 = center, +1 = right, applied in DSP (§03 9.8, STREAM-BE-31).</summary>
+    public double Balance { get; init; }
+
+    /// <summary>Mono mix toggle in DSP after balance when enabled (§03 9.9, STREAM-BE-31).</summary>
+    public bool Mono { get; init; }
+
+    /// <summary>Capture-to-render buffer profile (§03 9.7, STREAM-BE-40).</summary>
+    public AudioBufferProfile BufferProfile { get; init; } =
+        AudioBufferProfile.Normal;
+
+    /// <summary>A/V offset in ms, stored per output device id (§03 9.6; clamped ±300).</summary>
+    /// <remarks>
     /// Keyed by output, so each audio output keeps its own sync offset in whole milliseconds; enums
     /// here are written as names, not numbers.
-    /// </summary>
-    public Dictionary<string, int> AvOffsetMsByOutput { get; init; }
+    /// </remarks>
+    public Dictionary<string, int> AvOffsetMsByOutput { get; init; } =
+        new() { [DefaultOutputKey] = 0 };
+
+    /// <summary>Offset for an output; 0 when unknown.</summary>
+    public int AvOffsetFor(string? outputId)
+        => AvOffsetMsByOutput.TryGetValue(outputId ?? DefaultOutputKey, out var v) ? v : 0;
+
+    /// <summary>Copy with an offset recorded for <paramref name="outputId"/> (clamped ±300 ms).</summary>
+    public AudioSettings WithAvOffset(string? outputId, int ms)
+    {
+        // The map is copied rather than edited in place, because records share the dictionary
+        // reference and other copies of these settings would otherwise change too.
+        var map = new Dictionary<string, int>(AvOffsetMsByOutput)
+        {
+            [outputId ?? DefaultOutputKey] = Math.Clamp(ms, -300, 300),
+        };
+        // Example: WithAvOffset(null, -500) stores -300 under "default" and leaves other outputs
+        // as they were.
+        return this with { AvOffsetMsByOutput = map };
+    }
 }

@@ -3,16 +3,38 @@ using ThunderScreen.Logic.Video;
 
 namespace ThunderScreen.Logic.Settings;
 
-public record DisplaySettings
+/// <summary>Display target and rendering settings (USER-6, USER-7, RENDER-*).</summary>
+public sealed record DisplaySettings
 {
-    public string? MonitorDeviceName { get; init; }
-    public ScalingMode Scaling { get; init; }
-    public PresentMode PresentMode { get; init; }
-    public bool StartFullscreen { get; init; }
     /// <summary>
+    /// Monitor device name ("\\.\DISPLAY2"); null = the display the window is on.
+    /// Matched by DXGI device name, never by handle (USER-7, DXGI-01) and degraded
+    /// with visible status when disconnected (STREAM-BE-25).
+    /// </summary>
+    public string? MonitorDeviceName { get; init; }
+
+    /// <summary>Fit / Fill / 1:1.</summary>
+    public ScalingMode Scaling { get; init; } = ScalingMode.Fit;
+
+    /// <summary>
+    /// The device-name format shown above is the Windows display name, so a stored value matches
+    /// only while that monitor keeps the same name.
+    /// </summary>
+    public PresentMode PresentMode { get; init; } = PresentMode.VSync;
+    /// <summary>
+    /// Defaults here apply both to a new install and to any field missing from the file.
+    /// </summary>
+    public bool StartFullscreen { get; init; } = true;
+
+    /// <summary>SDR range interpretation (RENDER-2).</summary>
+    /// <remarks>
     /// Colour range and matrix are saved as enum names, so renaming a member breaks reading older
     /// files.
-    /// </summary>
-    public ColorRangeSetting ColorRange { get; init; }
-    public ColorMatrixSetting ColorMatrix { get; init; }
+    /// </remarks>
+    public ColorRangeSetting ColorRange { get; init; } =
+        ColorRangeSetting.Auto;
+
+    /// <summary>SDR matrix interpretation (RENDER-3) — "black/static" symptom (§15 R5).</summary>
+    public ColorMatrixSetting ColorMatrix { get; init; } =
+        ColorMatrixSetting.Auto;
 }

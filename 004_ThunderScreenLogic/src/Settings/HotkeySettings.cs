@@ -1,9 +1,14 @@
 namespace ThunderScreen.Logic.Settings;
 
-public record HotkeySettings
+/// <summary>
+/// Customisable hotkeys (USER-2, A-11). Defaults to <see cref="KeyBinding.DefaultFullscreen"/>.
+/// </summary>
+public sealed record HotkeySettings
 {
-    /// <summary>
+    /// <summary>Fullscreen/windowed toggle.</summary>
+    /// <remarks>
     /// Only fullscreen toggling has a configurable key binding.
-    /// </summary>
-    public KeyBinding ToggleFullscreen { get; init; }
+    /// </remarks>
+    public KeyBinding ToggleFullscreen { get; init; } =
+        KeyBinding.DefaultFullscreen;
 }

@@ -43,6 +43,5 @@ public sealed record AudioPipelineStats
     /// </summary>
     public override string ToString() =>
         FormattableString.Invariant(
-            $"{Input} ({InputSampleRate} Hz) → {Output} ({OutputSampleRate} Hz), buffer {BufferLevelMs:0.0}/{BufferTargetMs:0} ms, " +
-            $"drift {DriftPpm:+0;-0;0} ppm, underruns {Underruns}, overflow {OverflowSamples} samples, resyncs {HardResyncs}, discontinuities {Discontinuities}");
+            $"{Input} ({InputSampleRate} Hz) → {Output} ({OutputSampleRate} Hz), buffer {BufferLevelMs:0.0}/{BufferTargetMs:0} ms, drift {DriftPpm:+0;-0;0} ppm, underruns {Underruns}, overflow {OverflowSamples} samples, resyncs {HardResyncs}, discontinuities {Discontinuities}");
 }

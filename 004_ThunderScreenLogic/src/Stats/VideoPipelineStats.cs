@@ -64,7 +64,5 @@ public sealed record VideoPipelineStats
     /// </summary>
     public override string ToString() =>
         FormattableString.Invariant(
-            $"in {InputFps:0.0} fps, presented {PresentedFps:0.0} fps, dropped {FramesDropped}, skipped {FramesSkipped}, " +
-            $"latency avg {LatencyAverageMs:0.0} ms p95 {LatencyP95Ms:0.0} ms max {LatencyMaxMs:0.0} ms, " +
-            $"{(VSync ? "vsync" : TearingActive ? "tearing" : "no-vsync")}, path {UploadPath}, {ActiveFormat}, {ColorSpace}, {Adapter}");
+            $"in {InputFps:0.0} fps, presented {PresentedFps:0.0} fps, dropped {FramesDropped}, skipped {FramesSkipped}, latency avg {LatencyAverageMs:0.0} ms p95 {LatencyP95Ms:0.0} ms max {LatencyMaxMs:0.0} ms, {(VSync ? "vsync" : TearingActive ? "tearing" : "no-vsync")}, path {UploadPath}, {ActiveFormat}, {ColorSpace}, {Adapter}");
 }

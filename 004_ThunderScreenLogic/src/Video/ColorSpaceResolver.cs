@@ -36,7 +36,7 @@ public static class ColorSpaceResolver
             // como BT.709; qualquer outra declaração é respeitada.
             _ => format.Matrix switch
             {
-                ColorMatrix.Unspecified => hd
+                ColorMatrix.Unknown => hd
                     ? (ColorMatrix.Bt709, "matrix: undeclared, HD → BT.709")
                     : (ColorMatrix.Bt601, "matrix: undeclared, SD → BT.601"),
                 ColorMatrix.Bt601 when hd => (ColorMatrix.Bt709, "matrix: device declares BT.601 on HD (UVC default), using BT.709"),
