@@ -16,7 +16,7 @@ public enum AudioEngineState
     Error,
 }
 
-public sealed record AudioRequest(ThunderScreen.Logic.Devices.AudioDeviceInfo Input, ThunderScreen.Logic.Devices.AudioDeviceInfo Output);
+public sealed record AudioRequest(ThunderScreen.Logic.Devices.AudioDeviceInfo Input, ThunderScreen.Logic.Devices.AudioDeviceInfo? Output);
 
 public interface IAudioEngine : IDisposable
 {

@@ -4,13 +4,12 @@ using ThunderScreen.Logic.Rendering;
 namespace ThunderScreen.Core.Video;
 
 /// <summary>
-/// Lifecycle of the projection window; mirrors the audio engine states, with Opening in place of
-/// Starting.
+/// Lifecycle of the projection window; mirrors the audio engine states.
 /// </summary>
 public enum VideoProjectionState
 {
     Idle,
-    Opening,
+    Starting,
     Running,
     Reconnecting,
     Stopping,
