@@ -100,7 +100,7 @@ public sealed class VideoProjection : IVideoProjection
         return RunOnMtaThread(() => StartCore(request), "VideoProjection.Start");
     }
 
-    public Task StopAsync() => RunOnMtaThread(() => StopCore(VideoProjectionState.Stopped), "VideoProjection.Stop");
+    public Task StopAsync() => RunOnMtaThread(() => StopCore(VideoProjectionState.Idle), "VideoProjection.Stop");
 
     /// <inheritdoc />
     public VideoPipelineStats ReadStats() => Volatile.Read(ref _lastStats);
@@ -205,7 +205,7 @@ public sealed class VideoProjection : IVideoProjection
         {
             // Device exceptions pass through unchanged; anything else is mapped from its HRESULT
             // as an open failure for this device.
-            var mapped = (ex as DeviceException) ?? HResultMapper.ToException(ex, DeviceKind.Video, DeviceOperation.Open, request.Device.Name);
+            var mapped = (ex as DeviceException) ?? HResultMapper.ToException(ex, DeviceKind.VideoCapture, DeviceOperation.Open, request.Device.Name);
             Logger.Error(ex, "Could not start the projection ({HResult})", HResultFormatter.Format(ex.HResult));
             Teardown();
             SetState(VideoProjectionState.Error, error: mapped);
@@ -235,7 +235,7 @@ public sealed class VideoProjection : IVideoProjection
             foreach (var issue in formats.Issues) Logger.Warning("Format enumeration issue for {Device}: {Issue}", request.Device.Name, issue);
             var selection = FormatSelector.Select(formats.Items, request.Format);
             // The exception carries the Media Foundation HRESULT for an unsupported media type.
-            var format = selection.Format ?? throw new FormatNotSupportedException(DeviceKind.Video, unchecked((int)0xC00D36B4), "The device has no format ThunderScreen can display.", request.Device.Name);
+            var format = selection.Format ?? throw new FormatNotSupportedException(DeviceKind.VideoCapture, unchecked((int)0xC00D36B4), "The device has no format ThunderScreen can display.", request.Device.Name);
             if (selection.FellBackToAutomatic)
                 Logger.Warning("Requested format is gone; using automatic selection {Format}", format);
 
@@ -297,7 +297,7 @@ public sealed class VideoProjection : IVideoProjection
         {
             // A second stop is a no-op unless it carries an error, which must still reach
             // StatusChanged.
-            if (State == VideoProjectionState.Stopped && error is null) return;
+            if (State == VideoProjectionState.Idle && error is null) return;
 
             SetState(VideoProjectionState.Stopping);
             // One last sample is published before teardown, while the counters and mailbox still
@@ -451,11 +451,11 @@ public sealed class VideoProjection : IVideoProjection
 
             switch (action)
             {
-                case RecoveryAction.Reconnect:
+                case RecoveryAction.WaitForDevice:
                     EnterReconnecting(error);
                     return;
 
-                case RecoveryAction.RebuildPipeline:
+                case RecoveryAction.RestartPipeline:
                 case RecoveryAction.RecreateGpu:
                 {
                     bool recreateGpu = action == RecoveryAction.RecreateGpu;
@@ -476,7 +476,7 @@ public sealed class VideoProjection : IVideoProjection
                 }
 
                 default: // Fail
-                    FailCore(error ?? new DeviceException(DeviceKind.Video, hr, "The video pipeline could not recover.", null));
+                    FailCore(error ?? new DeviceException(DeviceKind.VideoCapture, hr, "The video pipeline could not recover.", null));
                     return;
             }
         }
@@ -488,7 +488,7 @@ public sealed class VideoProjection : IVideoProjection
 
     private void OnRebuildFailed(Exception ex)
     {
-        var mapped = HResultMapper.ToException(ex, DeviceKind.Video, DeviceOperation.Open, _request?.Device.Name);
+        var mapped = HResultMapper.ToException(ex, DeviceKind.VideoCapture, DeviceOperation.Open, _request?.Device.Name);
         Logger.Error(ex, "Could not rebuild the pipeline ({HResult})", HResultFormatter.Format(ex.HResult));
         if (mapped is DeviceLostException)
         {
@@ -573,7 +573,7 @@ public sealed class VideoProjection : IVideoProjection
             }
             catch (Exception ex)
             {
-                var mapped = HResultMapper.ToException(ex, DeviceKind.Video, DeviceOperation.Open, resolved.Name);
+                var mapped = HResultMapper.ToException(ex, DeviceKind.VideoCapture, DeviceOperation.Open, resolved.Name);
                 // A device-lost error means it vanished again and costs nothing; other errors
                 // count, and the fifth one ends reconnecting in Error.
                 if (mapped is DeviceLostException || ++_reopenFailures < MaxReopenFailures)
@@ -664,18 +664,21 @@ public sealed class VideoProjection : IVideoProjection
                 VSync = Live.PresentMode == PresentMode.VSync,
                 Fullscreen = window?.IsFullscreen ?? false
             };
-            stats.TearingActive = !stats.VSync && stats.Fullscreen && (_gpu?.TearingSupported ?? false);
-            stats.FramesSkipped = _counters.FramesSkipped.Value;
-            // The sum is in Stopwatch ticks; with a 10 MHz frequency, 500,000 ticks over 10
-            // samples is 5 ms.
-            stats.LatencyAverageMs = latencySamples == 0 ? 0 : latencyTicksSum * 1000.0 / Stopwatch.Frequency / latencySamples;
-            stats.LatencyMaxMs = latencyMax * 1000.0 / Stopwatch.Frequency;
-            stats.UploadPath = _renderer?.UploadPathDescription ?? "—";
-            stats.ActiveFormat = _activeFormat;
-            stats.ColorSpace = _renderer?.ColorSpace.Describe() ?? _colorSpace;
-            stats.Adapter = _adapter;
-            // -1 marks that no frame has arrived yet.
-            stats.MillisecondsSinceLastFrame = lastFrameTicks == 0 ? -1 : Stopwatch.GetElapsedTime(lastFrameTicks, now).TotalMilliseconds;
+            stats = stats with
+            {
+                TearingActive = !stats.VSync && stats.Fullscreen && (_gpu?.TearingSupported ?? false),
+                FramesSkipped = _counters.FramesSkipped.Value,
+                // The sum is in Stopwatch ticks; with a 10 MHz frequency, 500,000 ticks over 10
+                // samples is 5 ms.
+                LatencyAverageMs = latencySamples == 0 ? 0 : latencyTicksSum * 1000.0 / Stopwatch.Frequency / latencySamples,
+                LatencyMaxMs = latencyMax * 1000.0 / Stopwatch.Frequency,
+                UploadPath = _renderer?.UploadPathDescription ?? "—",
+                ActiveFormat = _activeFormat,
+                ColorSpace = _renderer?.ColorSpace.Describe() ?? _colorSpace,
+                Adapter = _adapter,
+                // -1 marks that no frame has arrived yet.
+                MillisecondsSinceLastFrame = lastFrameTicks == 0 ? -1 : Stopwatch.GetElapsedTime(lastFrameTicks, now).TotalMilliseconds,
+            };
 
             _statsWindowStart = now;
             _lastReceived = received;

@@ -111,7 +111,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
         if (hr < 0)
         {
             throw HResultMapper.ToException(hr, DeviceKind.VideoCapture,
-                DeviceOperation.CaptureStart, _deviceName);
+                DeviceOperation.StartStreaming, _deviceName);
         }
 
         Logger.Information("Capture started on {Device}", _deviceName);
@@ -404,9 +404,9 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
             : 0;
 
         VideoSubtype mapped = VideoSubtypes.FromGuid(subtypeGuid);
-        // Only these four subtypes reach the renderer; anything else fails with
+        // Only these three subtypes reach the renderer; anything else fails with
         // MF_E_INVALIDMEDIATYPE rather than being passed on.
-        if (!(mapped is VideoSubtype.Nv12 or VideoSubtype.Yuy2 or VideoSubtype.Uyvy
+        if (!(mapped is VideoSubtype.Nv12 or VideoSubtype.Yuy2
             or VideoSubtype.Rgb32))
         {
             throw new FormatNotSupportedException(DeviceKind.VideoCapture,
@@ -431,7 +431,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
         {
             (MfCaptureBackend session, int code, uint f) = state;
             DeviceException exception = HResultMapper.ToException(code, DeviceKind.VideoCapture,
-                DeviceOperation.CaptureRuntime, session._deviceName);
+                DeviceOperation.Streaming, session._deviceName);
             Logger.Error(exception, "Capture failed on {Device} (flags 0x{Flags:X})",
                 session._deviceName, f);
             session.Failed?.Invoke(exception);
@@ -453,7 +453,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
             catch (Exception e)
             {
                 throw HResultMapper.ToException(e, DeviceKind.VideoCapture,
-                    DeviceOperation.CaptureOpen, device.Name);
+                    DeviceOperation.Open, device.Name);
             }
         }
 
@@ -472,7 +472,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
             if (hr < 0)
             {
                 throw HResultMapper.ToException(hr, DeviceKind.VideoCapture,
-                    DeviceOperation.CaptureOpen, device.Name);
+                    DeviceOperation.Open, device.Name);
             }
 
             if (deviceManager is not null)
@@ -497,7 +497,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
             catch (Exception e)
             {
                 throw HResultMapper.ToException(e, DeviceKind.VideoCapture,
-                    DeviceOperation.CaptureOpen, device.Name);
+                    DeviceOperation.Open, device.Name);
             }
         }
 
@@ -541,7 +541,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
                     ? unchecked((int)0xC00D36B4)
                     : e.HResult;
                 throw HResultMapper.ToException(code, DeviceKind.VideoCapture,
-                    DeviceOperation.CaptureOpen, device.Name, e);
+                    DeviceOperation.Open, device.Name, e);
             }
         }
 
@@ -616,7 +616,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
         catch (SharpGen.Runtime.SharpGenException e)
         {
             throw HResultMapper.ToException(e, DeviceKind.VideoCapture,
-                DeviceOperation.CaptureOpen, _deviceName);
+                DeviceOperation.Open, _deviceName);
         }
         finally
         {

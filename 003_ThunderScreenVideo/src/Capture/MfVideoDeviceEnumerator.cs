@@ -123,7 +123,7 @@ public sealed class MfVideoDeviceEnumerator : IVideoDeviceEnumerator
             catch (Exception e)
             {
                 throw HResultMapper.ToException(e, DeviceKind.VideoCapture,
-                    DeviceOperation.CaptureOpen, device.Name);
+                    DeviceOperation.Open, device.Name);
             }
 
             // No reader attributes: only the source's native types are listed.

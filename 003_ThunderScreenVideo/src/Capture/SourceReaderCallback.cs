@@ -145,4 +145,21 @@ internal sealed partial class SourceReaderCallback : IDisposable
     }
 
     private static readonly unsafe void** VTable = CreateVTable();
+
+    /// <summary>
+    /// The IMFSourceReaderCallback vtable, in interface order (IUnknown, then OnReadSample,
+    /// OnFlush, OnEvent). It is shared by every instance and never freed, since native code may
+    /// call through it until the process ends.
+    /// </summary>
+    private static unsafe void** CreateVTable()
+    {
+        var table = (void**)NativeMemory.Alloc(6, (nuint)sizeof(void*));
+        table[0] = (delegate* unmanaged<NativeObject*, Guid*, void**, int>)&QueryInterface;
+        table[1] = (delegate* unmanaged<NativeObject*, uint>)&AddRef;
+        table[2] = (delegate* unmanaged<NativeObject*, uint>)&ReleaseNative;
+        table[3] = (delegate* unmanaged<NativeObject*, int, uint, uint, long, nint, int>)&OnReadSample;
+        table[4] = (delegate* unmanaged<NativeObject*, uint, int>)&OnFlush;
+        table[5] = (delegate* unmanaged<NativeObject*, uint, nint, int>)&OnEvent;
+        return table;
+    }
 }

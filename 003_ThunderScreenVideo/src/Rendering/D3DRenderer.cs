@@ -311,8 +311,8 @@ internal sealed class D3DRenderer : IDisposable
         _vertexShader = _gpu.Device.CreateVertexShader(Compile("VsMain", "vs_5_0"));
         string pixelEntry = _format.Subtype switch
         {
-            VideoSubtype.NV12 => "PsNv12",
-            VideoSubtype.YUY2 => "PsYuy2",
+            VideoSubtype.Nv12 => "PsNv12",
+            VideoSubtype.Yuy2 => "PsYuy2",
             _ => "PsRgb",
         };
         _pixelShader = _gpu.Device.CreatePixelShader(Compile(pixelEntry, "ps_5_0"));
@@ -390,7 +390,7 @@ internal sealed class D3DRenderer : IDisposable
     {
         // WriteDiscard replaces the whole buffer, so every field must be written each time. When
         // Map fails, the previous constants stay in effect.
-        if (_gpu.Context.Map(buffer, 0, MapMode.WriteDiscard, MapFlags.None, out MappedSubresource mapped).Success)
+        if (_gpu.Context.Map(buffer, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None, out MappedSubresource mapped).Success)
         {
             unsafe
             {
@@ -670,7 +670,7 @@ internal sealed class D3DRenderer : IDisposable
                     // Only device removal ends the loop and is reported. Other Present failures
                     // are logged at most once per second and rendering continues, so a transient
                     // error does not flood the log.
-                    if (HResultMapper.Classify(hr, DeviceKind.D3D11, DeviceOperation.Present) == DeviceErrorCategory.DeviceRemoved)
+                    if (HResultMapper.Classify(hr, DeviceKind.Gpu, DeviceOperation.Present) == DeviceErrorCategory.GpuDeviceLost)
                     {
                         ReportFailure(hr);
                         break;
@@ -794,7 +794,7 @@ internal sealed class D3DRenderer : IDisposable
         ThreadPool.UnsafeQueueUserWorkItem(static state =>
         {
             var (renderer, code) = state;
-            var exception = HResultMapper.ToException(code, DeviceKind.D3D11, DeviceOperation.Present, renderer._gpu.AdapterName);
+            var exception = HResultMapper.ToException(code, DeviceKind.Gpu, DeviceOperation.Present, renderer._gpu.AdapterName);
             Logger.Error(exception, "Renderer failed");
             renderer.Failed?.Invoke(exception);
         }, (this, hresult), preferLocal: false);

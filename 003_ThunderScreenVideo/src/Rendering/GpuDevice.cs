@@ -136,7 +136,7 @@ public sealed class GpuDevice : IDisposable
                 {
                     // The factory and adapter are freed by the outer catch before this exception
                     // leaves.
-                    throw HResultMapper.ToException(created.Code, DeviceKind.D3D11, DeviceOperation.Initialize, adapterName);
+                    throw HResultMapper.ToException(created.Code, DeviceKind.Gpu, DeviceOperation.Open, adapterName);
                 }
             }
 

@@ -482,7 +482,7 @@ public sealed partial class ProjectionWindow : IDisposable
     {
         KeyModifiers result = KeyModifiers.None;
         // GetKeyState sets the high bit while a key is down, which makes the value negative.
-        if (NativeWindow.GetKeyState(NativeWindow.VkControl) < 0) result |= KeyModifiers.Control;
+        if (NativeWindow.GetKeyState(NativeWindow.VkControl) < 0) result |= KeyModifiers.Ctrl;
         if (NativeWindow.GetKeyState(NativeWindow.VkShift) < 0) result |= KeyModifiers.Shift;
         return alt ? result | KeyModifiers.Alt : result;
     }
@@ -518,7 +518,7 @@ public sealed partial class ProjectionWindow : IDisposable
                 _savedRect = saved;
                 NativeDisplay.MonitorInfoEx info = new() { Size = (uint)sizeof(NativeDisplay.MonitorInfoEx) };
                 IntPtr monitor = NativeWindow.MonitorFromWindow(hwnd, NativeWindow.MonitorDefaultToNearest);
-                if (!NativeWindow.GetMonitorInfo(monitor, &info))
+                if (!NativeDisplay.GetMonitorInfo(monitor, &info))
                 {
                     Logger.Warning("GetMonitorInfo failed; cannot enter fullscreen");
                     return;
