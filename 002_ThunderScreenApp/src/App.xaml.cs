@@ -72,7 +72,7 @@ public partial class App : Application
 
     private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
     {
-        GlobalExceptionHandlers.LogUnhandled("WPF dispatcher", e.Exception, fatal: false);
+        GlobalExceptionHandlers.LogUnhandled("WPF dispatcher", e.Exception, isTerminating: false);
         // Marked handled so the application keeps running after the error is logged as non-fatal.
         e.Handled = true;
 

@@ -44,7 +44,7 @@ internal sealed class DisplayChangeSource : IDeviceChangeSource
     }
 
     /// <summary>
-    /// Every display change is reported as Added purely to trigger a rescan.
+    /// Every display change is reported as Monitors, which rebuilds the monitor list.
     /// </summary>
-    private void OnDisplaySettingsChanged(object? sender, EventArgs e) => Changed?.Invoke(DeviceChangeKind.Added);
+    private void OnDisplaySettingsChanged(object? sender, EventArgs e) => Changed?.Invoke(DeviceChangeKind.Monitors);
 }

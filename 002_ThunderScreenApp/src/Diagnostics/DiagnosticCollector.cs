@@ -214,7 +214,7 @@ internal sealed partial class DiagnosticCollector
         {
             _mediaFoundationCallTimedOut |= formats.Outcome == TimeboxOutcome.TimedOut;
             Exception error = formats.Error ?? new InvalidOperationException("no result");
-            DeviceErrorCategory category = HResultMapper.Classify(error.HResult, DeviceKind.Camera, DeviceOperation.EnumerateFormats);
+            DeviceErrorCategory category = HResultMapper.Classify(error.HResult, DeviceKind.VideoCapture, DeviceOperation.Enumerate);
             _report.Field("Formats", $"could not be read ({category})", 2);
             _report.AddIssue($"formats of '{device.Name}'", error, 2);
             return device;

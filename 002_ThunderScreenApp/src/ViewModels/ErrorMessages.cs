@@ -6,9 +6,9 @@ namespace ThunderScreen.App.ViewModels;
 internal static class ErrorMessages
 {
     /// <summary>The <c>StripError</c> text for a capture failure.</summary>
-    public static string For(Exception error) => error switch
+    public static string For(Exception? error) => error switch
     {
-        DeviceAccessDeniedException { Kind: DeviceKind.Video } => UiText.Get("Error.CameraPrivacy"),
+        DeviceAccessDeniedException { Kind: DeviceKind.VideoCapture } => UiText.Get("Error.CameraPrivacy"),
         DeviceBusyException => UiText.Get("Error.DeviceBusy"),
         DeviceLostException => UiText.Get("Error.DeviceLost"),
         FormatNotSupportedException => UiText.Get("Error.FormatGone"),
@@ -16,7 +16,7 @@ internal static class ErrorMessages
     };
 
     /// <summary>The action button offered alongside the video strip error.</summary>
-    public static ErrorAction VideoActionFor(Exception error) => error switch
+    public static ErrorAction VideoActionFor(Exception? error) => error switch
     {
         DeviceAccessDeniedException => ErrorAction.OpenCameraPrivacy,
         DeviceBusyException or DeviceLostException => ErrorAction.Retry,
@@ -25,7 +25,7 @@ internal static class ErrorMessages
     };
 
     /// <summary>The action button offered alongside the audio strip error.</summary>
-    public static ErrorAction AudioActionFor(Exception error) => error switch
+    public static ErrorAction AudioActionFor(Exception? error) => error switch
     {
         DeviceAccessDeniedException => ErrorAction.OpenMicPrivacy,
         null => ErrorAction.None,
@@ -42,9 +42,9 @@ internal static class ErrorMessages
     };
 
     /// <summary>The text for an audio capture failure.</summary>
-    public static string ForAudio(Exception error) => error switch
+    public static string ForAudio(Exception? error) => error switch
     {
-        DeviceAccessDeniedException { Kind: DeviceKind.Audio } => UiText.Get("Error.MicPrivacy"),
+        DeviceAccessDeniedException { Kind: DeviceKind.AudioInput } => UiText.Get("Error.MicPrivacy"),
         DeviceBusyException => UiText.Get("Error.AudioBusy"),
         DeviceLostException => UiText.Get("Error.AudioLost"),
         _ => UiText.Get("Error.AudioGeneric"),

@@ -114,7 +114,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         // Levels are read only while playing; otherwise a zeroed struct lets the meters decay
         // instead of freezing on stale values.
-        AudioLevels levels = _audio.State == AudioEngineState.Playing
+        AudioLevels levels = _audio.State == AudioEngineState.Running
             ? _audio.ReadLevels()
             : default;
 
@@ -226,7 +226,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 case MenuFullscreen: _projection.ToggleFullscreen(); break;
                 case MenuMute: ExecuteHotkey(HotkeyAction.ToggleMute, fromProjection: true); break;
                 case MenuStats: StatsVisible = !StatsVisible; break;
-                case MenuShowPanel: ExecuteHotkey(HotkeyAction.TogglePanel, fromProjection: true); break;
+                case MenuShowPanel: ExecuteHotkey(HotkeyAction.ShowPanel, fromProjection: true); break;
                 case MenuStop: _ = StopProjectionAsync(); break;
             }
         });
@@ -515,11 +515,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsManualFormat))]
-    private Option<FormatMode> selectedFormatMode;
+    private Option<FormatMode>? selectedFormatMode;
 
-    [ObservableProperty] private Option<(int Width, int Height)> selectedResolution;
-    [ObservableProperty] private Option<FrameRate> selectedFrameRate;
-    [ObservableProperty] private Option<VideoSubtype> selectedSubtype;
+    [ObservableProperty] private Option<(int Width, int Height)>? selectedResolution;
+    [ObservableProperty] private Option<FrameRate>? selectedFrameRate;
+    [ObservableProperty] private Option<VideoSubtype>? selectedSubtype;
 
     [ObservableProperty] private Option<MonitorInfo>? selectedMonitor;
 
@@ -602,6 +602,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         autoStartProjection = settings.App.AutoStartProjection;
         _audio.StatusChanged += OnAudioStatusChanged;
         _catalog.Changed += OnCatalogChanged;
+        _catalog.StartWatching();
 
         // WPF dispatcher timers already marshal back to this thread.
         _statsTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(500), DispatcherPriority.Background,
@@ -739,23 +740,23 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 Toast(UiText.Format("Toast.Volume", Volume));
                 return true;
 
-            case HotkeyAction.AvDelayUp:
+            case HotkeyAction.AvOffsetPlus10:
                 ChangeAvOffset(10);
                 return true;
 
-            case HotkeyAction.AvDelayDown:
+            case HotkeyAction.AvOffsetMinus10:
                 ChangeAvOffset(-10);
                 return true;
 
-            case HotkeyAction.AvDelayFineUp:
+            case HotkeyAction.AvOffsetPlus1:
                 ChangeAvOffset(1);
                 return true;
 
-            case HotkeyAction.AvDelayFineDown:
+            case HotkeyAction.AvOffsetMinus1:
                 ChangeAvOffset(-1);
                 return true;
 
-            case HotkeyAction.ResetAvDelay:
+            case HotkeyAction.AvOffsetReset:
                 ResetAvOffset();
                 return true;
 
@@ -767,11 +768,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 SelectNextMonitor();
                 return true;
 
-            case HotkeyAction.TogglePanel:
+            case HotkeyAction.ShowPanel:
                 ShowPanelRequested?.Invoke(this, EventArgs.Empty);
                 return true;
 
-            case HotkeyAction.StopProjection:
+            case HotkeyAction.ToggleProjection:
                 // Goes through the command so it follows CanToggle: nothing happens while busy or
                 // stopping.
                 if (!ToggleProjectionCommand.CanExecute(null))
@@ -862,9 +863,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             // Enumeration runs off the UI thread; the collections are changed only after the
             // await, back on the dispatcher.
-            EnumerationResult<VideoDeviceInfo> result = await Task.Run(_catalog.RefreshVideoDevices);
+            await Task.Run(_catalog.Refresh);
+            EnumerationResult<VideoDeviceInfo> result = new(_catalog.VideoDevices, _catalog.LastIssues);
 
-            Guid? previousId = SelectedDevice?.Id;
+            string? previousId = SelectedDevice?.Id;
 
             // Suppressed so the selection below does not start its own format load; formats are
             // loaded once after the audio lists.
@@ -880,7 +882,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 // Prefer the saved device, then the previously selected one, then the first.
                 VideoDeviceInfo? match = DeviceMatcher.FindVideo(Devices,
                     _settings.Video.DeviceId, _settings.Video.DeviceName)
-                    ?? (previousId is Guid id ? Devices.FirstOrDefault(d => d.Id == id) : null)
+                    ?? (previousId is string id ? Devices.FirstOrDefault(d => d.Id == id) : null)
                     ?? Devices.FirstOrDefault();
 
                 SelectedDevice = match;
@@ -892,6 +894,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             RebuildAudioLists();
             RestoreAudioSelection();
+            RebuildMonitors();
 
             await LoadFormatsAsync(SelectedDevice);
 
@@ -920,6 +923,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         finally
         {
             IsBusy = false;
+        }
+
+        // The saved auto-start is honoured once, after the first device load.
+        bool autoStart = AutoStartProjection && !_autoStartDone;
+        _autoStartDone = true;
+        if (autoStart && ToggleProjectionCommand.CanExecute(null))
+        {
+            await ToggleProjectionAsync();
         }
     }
 
@@ -973,7 +984,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// <summary>
     /// Refresh is allowed only while nothing is projecting.
     /// </summary>
-    private bool CanRefresh() => !IsBusy && State is VideoProjectionState.Idle or VideoProjectionState.Failed;
+    private bool CanRefresh() => !IsBusy && State is VideoProjectionState.Idle or VideoProjectionState.Error;
 
     private bool CanToggle() => !IsBusy && SelectedDevice is not null && State != VideoProjectionState.Stopping;
 
@@ -1123,15 +1134,15 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _dispatcher.BeginInvoke(() =>
         {
             State = e.State;
-            VideoErrorAction = e.State == VideoProjectionState.Failed
+            VideoErrorAction = e.State == VideoProjectionState.Error
                 ? ErrorMessages.VideoActionFor(e.Error)
                 : ErrorAction.None;
             OnPropertyChanged(nameof(IsRunning));
             OnPropertyChanged(nameof(ProjectionWindowHandle));
             ApplyProjectionState(e);
 
-            // Audio runs with the projection; stop it once the projection has ended.
-            if (e.State == VideoProjectionState.Idle && _audioWanted)
+            // Audio runs with the projection; stop it once the projection has ended or failed.
+            if (e.State is VideoProjectionState.Idle or VideoProjectionState.Error && _audioWanted)
             {
                 _audioWanted = false;
                 _ = _audio.StopAsync();
@@ -1145,15 +1156,15 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         _dispatcher.BeginInvoke(() =>
         {
-            AudioErrorAction = e.State == AudioEngineState.Failed
+            AudioErrorAction = e.State == AudioEngineState.Error
                 ? ErrorMessages.AudioActionFor(e.Error)
                 : ErrorAction.None;
             AudioStatusText = e.State switch
             {
                 AudioEngineState.Starting => UiText.Get("Audio.Starting"),
                 AudioEngineState.Reconnecting => UiText.Get("Audio.Reconnecting"),
-                AudioEngineState.Playing => UiText.Format("Audio.Playing", _audio.ReadStats().Output),
-                AudioEngineState.Failed => ErrorMessages.ForAudio(e.Error),
+                AudioEngineState.Running => UiText.Format("Audio.Playing", _audio.ReadStats().Output),
+                AudioEngineState.Error => ErrorMessages.ForAudio(e.Error),
                 _ => string.Empty
             };
         });
@@ -1175,7 +1186,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
 
         VideoPipelineStats video = _projection.ReadStats();
-        AudioPipelineStats? audio = _audio.State == AudioEngineState.Playing ? _audio.ReadStats() : null;
+        AudioPipelineStats? audio = _audio.State == AudioEngineState.Running ? _audio.ReadStats() : null;
 
         OverlayStatsText = string.Join(Environment.NewLine,
             UiText.Format("Overlay.Line1", video.ActiveFormat, video.ColorSpace, video.UploadPath),
@@ -1352,9 +1363,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             ?? Subtypes.FirstOrDefault();
     }
 
-    partial void OnSelectedFormatModeChanged(Option<FormatMode> value) => SaveFormat();
+    partial void OnSelectedFormatModeChanged(Option<FormatMode>? value) => SaveFormat();
 
-    partial void OnSelectedResolutionChanged(Option<(int Width, int Height)> value)
+    partial void OnSelectedResolutionChanged(Option<(int Width, int Height)>? value)
     {
         if (_rebuildingFormats)
         {
@@ -1367,7 +1378,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         SaveFormat();
     }
 
-    partial void OnSelectedFrameRateChanged(Option<FrameRate> value)
+    partial void OnSelectedFrameRateChanged(Option<FrameRate>? value)
     {
         if (_rebuildingFormats)
         {
@@ -1378,7 +1389,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         SaveFormat();
     }
 
-    partial void OnSelectedSubtypeChanged(Option<VideoSubtype> value) => SaveFormat();
+    partial void OnSelectedSubtypeChanged(Option<VideoSubtype>? value) => SaveFormat();
 
     /// <summary>Saves the manual format, or the automatic marker, for the selected device.</summary>
     private void SaveFormat()
@@ -1532,14 +1543,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 }
             }
 
-            if (kind.HasFlag(DeviceChangeKind.Video) || kind.HasFlag(DeviceChangeKind.Input)
-                || kind.HasFlag(DeviceChangeKind.Output))
+            if (kind.HasFlag(DeviceChangeKind.Video) || kind.HasFlag(DeviceChangeKind.AudioEndpoints)
+                || kind.HasFlag(DeviceChangeKind.DefaultAudioOutput))
             {
                 RebuildAudioLists();
                 RestoreAudioSelection();
             }
 
-            if (kind.HasFlag(DeviceChangeKind.Display))
+            if (kind.HasFlag(DeviceChangeKind.Monitors))
             {
                 RebuildMonitors();
             }
@@ -1683,7 +1694,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         builder.AppendLine($"Audio state: {_audio.State}; input: {SelectedInput?.Value?.Name ?? "(none)"}; " +
             $"output: {SelectedOutput?.Value?.Name ?? "(system default)"}");
-        if (_audio.State == AudioEngineState.Playing)
+        if (_audio.State == AudioEngineState.Running)
         {
             builder.AppendLine("Audio stats: " + _audio.ReadStats());
         }
@@ -1728,7 +1739,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             case VideoProjectionState.Stopping:
                 SetStatus(UiText.Get("Status.Stopping"), StatusKind.Busy);
                 break;
-            case VideoProjectionState.Failed:
+            case VideoProjectionState.Error:
                 SetStatus(ErrorMessages.For(e.Error), StatusKind.Error);
                 break;
             default:
@@ -1772,7 +1783,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private void ToggleFullscreen() => ExecuteHotkey(HotkeyAction.ToggleFullscreen, fromProjection: false);
 
     [RelayCommand]
-    private void ShowPanel() => ExecuteHotkey(HotkeyAction.TogglePanel, fromProjection: false);
+    private void ShowPanel() => ExecuteHotkey(HotkeyAction.ShowPanel, fromProjection: false);
 
     [RelayCommand]
     private async Task StopProjectionAsync()
