@@ -635,10 +635,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         _statsTimer.Stop();
         // A pending save is flushed on dispose; otherwise the last changes within the 500 ms
-        // window would be lost.
+        // window would be lost. Written here rather than on a worker, which process exit would cut off.
         if (_saveTimer.IsEnabled)
         {
-            SaveNow();
+            _saveTimer.Stop();
+            _store.Save(_settings);
         }
 
         _projection.StatusChanged -= OnProjectionStatusChanged;
