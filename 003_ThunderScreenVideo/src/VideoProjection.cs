@@ -97,10 +97,10 @@ public sealed class VideoProjection : IVideoProjection
     public Task StartAsync(VideoProjectionRequest request, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
-        return RunOnMtaThread(() => StartCore(request), "VideoProjection.Start");
+        return MtaThread.Run(() => StartCore(request), "VideoProjection.Start");
     }
 
-    public Task StopAsync() => RunOnMtaThread(() => StopCore(VideoProjectionState.Idle), "VideoProjection.Stop");
+    public Task StopAsync() => MtaThread.Run(() => StopCore(VideoProjectionState.Idle), "VideoProjection.Stop");
 
     /// <inheritdoc />
     public VideoPipelineStats ReadStats() => Volatile.Read(ref _lastStats);
@@ -135,29 +135,6 @@ public sealed class VideoProjection : IVideoProjection
         try { StopAsync().Wait(TimeSpan.FromSeconds(10)); }
         catch (Exception ex) { Logger.Warning(ex, "Error while disposing the video projection"); }
         _gate.Dispose();
-    }
-
-    // ---- MTA thread -------------------------------------------------------
-
-    private static Task RunOnMtaThread(Action action, string name)
-    {
-        // Continuations run asynchronously so an awaiter's code does not run on, and hold up, this
-        // short-lived MTA thread.
-        var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        var thread = new Thread(() =>
-        {
-            try { action(); tcs.SetResult(); }
-            catch (Exception ex) { tcs.SetException(ex); }
-        })
-        {
-            IsBackground = true,
-            Name = name
-        };
-        // Media Foundation and D3D objects here are created and released on MTA threads; each call
-        // gets a fresh background thread so it never blocks process exit.
-        thread.SetApartmentState(ApartmentState.MTA);
-        thread.Start();
-        return tcs.Task;
     }
 
     private void StartCore(VideoProjectionRequest request)
@@ -398,7 +375,7 @@ public sealed class VideoProjection : IVideoProjection
     /// and builds complete new objects, never a resurrection (ADR-009).
     /// </summary>
     private void OnPipelineEvent(int generation, PipelineFailure failure, Exception? error)
-        => RunOnMtaThread(() => HandlePipelineEvent(generation, failure, error), "VideoProjection.Recover");
+        => MtaThread.Run(() => HandlePipelineEvent(generation, failure, error), "VideoProjection.Recover");
 
     /// <summary>
     /// The window moved to another monitor (ADR-006): if that monitor belongs to another adapter
@@ -410,7 +387,7 @@ public sealed class VideoProjection : IVideoProjection
         // The generation is read on the event thread, so a rebuild that happens before the MTA
         // thread runs makes this event stale.
         int generation = Volatile.Read(ref _generation);
-        RunOnMtaThread(() =>
+        MtaThread.Run(() =>
         {
             var luid = GpuDevice.FindAdapterLuid(monitor);
             // Same rule as BuildPipeline: a LUID of 0 is treated as unknown and never triggers a

@@ -24,8 +24,7 @@ internal static class LogSetup
                 .WriteTo.File(
                     AppPaths.LogFileTemplate,
                     outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {SourceContext}: {Message:lj}{NewLine}{Exception}",
-                    rollingInterval: RollingInterval.Day,
-                    retainedFileCountLimit: 14)
+                    rollingInterval: RollingInterval.Day)
                 .CreateLogger();
         }
         catch (Exception)

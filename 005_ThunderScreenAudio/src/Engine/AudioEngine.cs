@@ -6,6 +6,7 @@ using ThunderScreen.Logic.Devices;
 using ThunderScreen.Logic.Errors;
 using ThunderScreen.Logic.Recovery;
 using ThunderScreen.Logic.Stats;
+using ThunderScreen.Logic.Threading;
 
 namespace ThunderScreen.Audio.Engine;
 
@@ -44,10 +45,10 @@ public sealed class AudioEngine : IAudioEngine
     public Task StartAsync(AudioRequest request)
     {
         ArgumentNullException.ThrowIfNull(request);
-        return RunOnMtaThread(() => StartCore(request), "AudioEngine.Start");
+        return MtaThread.Run(() => StartCore(request), "AudioEngine.Start");
     }
 
-    public Task StopAsync() => RunOnMtaThread(StopCore, "AudioEngine.Stop");
+    public Task StopAsync() => MtaThread.Run(StopCore, "AudioEngine.Stop");
 
     public AudioLevels ReadLevels() => Volatile.Read(ref _pipeline)?.Processor.Meter.Read() ?? default;
 
@@ -58,26 +59,6 @@ public sealed class AudioEngine : IAudioEngine
         // Waits at most 10 s so Dispose cannot hang on a stuck driver.
         try { StopAsync().Wait(TimeSpan.FromSeconds(10)); }
         catch (Exception ex) { Logger.Warning(ex, "Error while disposing the audio engine"); }
-    }
-
-    private static Task RunOnMtaThread(Action action, string name)
-    {
-        // Continuations run asynchronously so an awaiter's code does not run on this thread.
-        var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        var thread = new Thread(() =>
-        {
-            try { action(); tcs.SetResult(); }
-            catch (Exception ex) { tcs.SetException(ex); }
-        })
-        {
-            IsBackground = true,
-            Name = name
-        };
-        // No synchronization context here, so NAudio raises its stop events on its own threads
-        // rather than posting them to the UI.
-        thread.SetApartmentState(ApartmentState.MTA);
-        thread.Start();
-        return tcs.Task;
     }
 
     private void StartCore(AudioRequest request)
@@ -127,7 +108,7 @@ public sealed class AudioEngine : IAudioEngine
         // Each pipeline's callbacks capture this generation value, which marks them stale later.
         int generation = ++_generation;
         var pipeline = AudioPipeline.Open(input, output, Parameters,
-            error => RunOnMtaThread(() => HandleFailure(generation, error), "AudioEngine.Recover"));
+            error => MtaThread.Run(() => HandleFailure(generation, error), "AudioEngine.Recover"));
         Volatile.Write(ref _pipeline, pipeline);
     }
 
