@@ -1,3 +1,5 @@
+using System.Runtime.Versioning;
+
 namespace ThunderScreen.Logic.Threading;
 
 /// <summary>
@@ -6,6 +8,7 @@ namespace ThunderScreen.Logic.Threading;
 /// apartment. The fresh thread has no synchronization context, so events that a library wires up
 /// there (NAudio's stop events) are raised on its own threads rather than posted to the UI.
 /// </summary>
+[SupportedOSPlatform("windows")]
 public static class MtaThread
 {
     public static Task Run(Action action, string name)
