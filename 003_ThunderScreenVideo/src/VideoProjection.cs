@@ -591,10 +591,14 @@ public sealed class VideoProjection : IVideoProjection
 
     // ---- stats ------------------------------------------------------------
 
-    /// <summary>Zeroes the counters, window and latency samples before a new projection starts.</summary>
+    /// <summary>
+    /// Zeroes the counters, window and latency samples before a new projection starts; the time
+    /// since the last frame counts from the start, so a source that never sends one reads as no signal.
+    /// </summary>
     private void ResetCounters()
     {
         _statsWindowStart = Stopwatch.GetTimestamp();
+        _counters.LastFrameTicks = _statsWindowStart;
         _lastReceived = _counters.FramesReceived.Value;
         _lastPresented = _counters.FramesPresented.Value;
         _counters.TakeLatencyMax();
@@ -653,7 +657,7 @@ public sealed class VideoProjection : IVideoProjection
                 ActiveFormat = _activeFormat,
                 ColorSpace = _renderer?.ColorSpace.Describe() ?? _colorSpace,
                 Adapter = _adapter,
-                // -1 marks that no frame has arrived yet.
+                // -1 marks that no projection has started yet.
                 MillisecondsSinceLastFrame = lastFrameTicks == 0 ? -1 : Stopwatch.GetElapsedTime(lastFrameTicks, now).TotalMilliseconds,
             };
 

@@ -987,7 +987,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// </summary>
     private bool CanRefresh() => !IsBusy && State is VideoProjectionState.Idle or VideoProjectionState.Error;
 
-    private bool CanToggle() => !IsBusy && SelectedDevice is not null && State != VideoProjectionState.Stopping;
+    private bool CanToggle() => !IsBusy && (IsProjecting || SelectedDevice is not null) && State != VideoProjectionState.Stopping;
 
     /// <summary>Rebuilds the audio branches for the selected video device.</summary>
     private void RebuildAudioLists()
@@ -1053,7 +1053,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             SelectedInput = match ?? AudioInputs.FirstOrDefault();
 
             SelectedOutput = audio.OutputId is not null
-                ? AudioOutputs.FirstOrDefault(o => o.Value?.Id == audio.OutputId) ?? AudioOutputs.FirstOrDefault()
+                ? AudioOutputs.FirstOrDefault(o => o.Value?.Id == audio.OutputId)
+                    ?? AudioOutputs.FirstOrDefault(o => o.Value is not null && o.Value.Name == audio.OutputName)
+                    ?? AudioOutputs.FirstOrDefault()
                 : AudioOutputs.FirstOrDefault();
         }
         finally

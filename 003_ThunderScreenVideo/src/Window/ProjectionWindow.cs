@@ -465,6 +465,10 @@ public sealed partial class ProjectionWindow : IDisposable
             // In fullscreen the window covers the full monitor bounds, including the taskbar area,
             // not just the work area.
             NativeWindow.SetWindowPos(hwnd, IntPtr.Zero, b.X, b.Y, b.Width, b.Height, NativeWindow.SwpNoOwnerZOrder | NativeWindow.SwpFrameChanged);
+            // Leaving fullscreen restores the windowed size centred on the new monitor, not the old one.
+            int w = _savedRect.Right - _savedRect.Left, h = _savedRect.Bottom - _savedRect.Top;
+            var (x, y) = CenterIn(_targetWorkArea, ref w, ref h);
+            _savedRect = new NativeDisplay.Rect { Left = x, Top = y, Right = x + w, Bottom = y + h };
             Logger.Information("Fullscreen moved to monitor at ({X},{Y}) {Width}×{Height}", b.X, b.Y, b.Width, b.Height);
         }
         else
