@@ -15,10 +15,12 @@ public class CommandLineOptionsTests
         Assert.Equal(["extra1", "extra2"], options.Unknown);
     }
 
-    [Fact]
-    public void Parse_DiagFollowedBySwitch_HasNoPath()
+    [Theory]
+    [InlineData("--verbose")]
+    [InlineData("-verbose")]
+    public void Parse_DiagFollowedBySwitch_HasNoPath(string verboseSwitch)
     {
-        var options = CommandLineOptions.Parse(["--diag", "--verbose"]);
+        var options = CommandLineOptions.Parse(["--diag", verboseSwitch]);
 
         Assert.True(options.Diagnostic);
         Assert.Null(options.DiagnosticPath);

@@ -149,6 +149,9 @@ public class DeviceCatalogTests
         Assert.Same(CardAudio, DeviceMatcher.FindAudio(audios, "gone", WebcamMic.Name, CardContainer));
         Assert.Same(WebcamMic, DeviceMatcher.FindAudio(audios, "gone", WebcamMic.Name));
         Assert.Null(DeviceMatcher.FindAudio(audios, "gone", "Other"));
+
+        var otherCardOnTheHub = CardAudio with { Id = "{in-hub}", ContainerId = ContainerIds.NoContainer };
+        Assert.Same(WebcamMic, DeviceMatcher.FindAudio([otherCardOnTheHub, WebcamMic], "gone", WebcamMic.Name, ContainerIds.NoContainer));
     }
 
     private sealed class FakeVideo : IVideoDeviceEnumerator

@@ -50,11 +50,12 @@ public sealed record CommandLineOptions(
     }
 
     /// <summary>
-    /// A slash argument counts as a switch only when it has no backslash, colon or further slash,
-    /// so a value such as "/tmp/x" or "C:\\log" is still taken as a path.
+    /// Any dash argument counts as a switch. A slash argument counts as a switch only when it has no
+    /// backslash, colon or further slash, so a value such as "/tmp/x" or "C:\\log" is still taken as a
+    /// path.
     /// </summary>
     private static bool LooksLikeSwitch(string arg) =>
-        arg.StartsWith("--", StringComparison.Ordinal) ||
+        (arg.Length > 1 && arg[0] == '-') ||
         (arg.Length > 1 && arg[0] == '/' &&
          !arg.Contains('\\', StringComparison.Ordinal) &&
          !arg.Contains(':', StringComparison.Ordinal) &&

@@ -74,10 +74,9 @@ public static class DeviceMatcher
             }
         }
 
-        // Only the all-zero value is excluded here, unlike the pairer, which also rejects the
-        // shared-hub sentinel; a saved sentinel container would bind the first audio device
-        // carrying it.
-        if (containerId is { } matchedContainer && matchedContainer != Guid.Empty)
+        // The all-zero value and the shared-hub sentinel are skipped, as in the pairer, so a saved
+        // sentinel container cannot bind a different card that carries it too.
+        if (containerId is { } matchedContainer && ContainerIds.IsMeaningful(matchedContainer))
         {
             foreach (AudioDeviceInfo device in devices)
             {

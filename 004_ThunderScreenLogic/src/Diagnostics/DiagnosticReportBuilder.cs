@@ -43,7 +43,7 @@ public sealed class DiagnosticReportBuilder
         var prefix = new string(' ', indent * 2);
         // Formatting uses the invariant culture so numbers and dates read the same on every
         // machine; a null value prints as "(null)".
-        var rendered = Convert.ToString(value, CultureInfo.InvariantCulture) ?? "(null)";
+        var rendered = value is null ? "(null)" : Convert.ToString(value, CultureInfo.InvariantCulture);
         // Padding never drops below one character, so deep indents still leave a space between key
         // and value.
         _text.Append(prefix).Append((key + ":").PadRight(Math.Max(1, KeyWidth - prefix.Length))).Append(' ')

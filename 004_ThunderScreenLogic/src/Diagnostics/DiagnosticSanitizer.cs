@@ -17,13 +17,8 @@ public sealed class DiagnosticSanitizer
 
     public DiagnosticSanitizer(string? userName, string? userProfilePath, string? machineName)
     {
-        // The computer-name rule is added first, so rules run in this order: machine name, profile
-        // path, then user name.
-        if (!string.IsNullOrWhiteSpace(machineName) && machineName.Length >= MinimumWordLength)
-        {
-            AddRule(WholeWord(machineName), _ => ComputerPlaceholder);
-        }
-
+        // Rules run in this order: profile path, user name, then machine name, so a computer named
+        // like the account cannot hide the profile path and user name from their own rules.
         if (!string.IsNullOrWhiteSpace(userProfilePath))
         {
             var trimmedProfilePath = userProfilePath.TrimEnd('\\', '/');
@@ -50,6 +45,11 @@ public sealed class DiagnosticSanitizer
             {
                 AddRule(WholeWord(userName), _ => UserPlaceholder);
             }
+        }
+
+        if (!string.IsNullOrWhiteSpace(machineName) && machineName.Length >= MinimumWordLength)
+        {
+            AddRule(WholeWord(machineName), _ => ComputerPlaceholder);
         }
     }
 
