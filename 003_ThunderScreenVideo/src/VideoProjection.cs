@@ -140,13 +140,16 @@ public sealed class VideoProjection : IVideoProjection
     private void StartCore(VideoProjectionRequest request)
     {
         _gate.Wait();
+        // Reconnecting counts as running: a second start would create a second window over live
+        // resources. The refusal comes before the try, so its teardown never touches them.
+        if (State is VideoProjectionState.Starting or VideoProjectionState.Running or VideoProjectionState.Reconnecting)
+        {
+            _gate.Release();
+            throw new InvalidOperationException("The projection is already running.");
+        }
+
         try
         {
-            // Reconnecting counts as running: a second start would create a second window over
-            // live resources.
-            if (State is VideoProjectionState.Starting or VideoProjectionState.Running or VideoProjectionState.Reconnecting)
-                throw new InvalidOperationException("The projection is already running.");
-
             SetState(VideoProjectionState.Starting);
             ResetCounters();
             _request = request;

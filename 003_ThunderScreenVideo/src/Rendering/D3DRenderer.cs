@@ -108,9 +108,9 @@ internal sealed class D3DRenderer : IDisposable
         // and ResizeBuffers to accept it later.
         _swapChainFlags = SwapChainFlags.FrameLatencyWaitableObject
             | (gpu.TearingSupported ? SwapChainFlags.AllowTearing : SwapChainFlags.None);
-        // The array order fixes the WaitAny indices that RenderLoop tests: 0 is stop and 2 is
+        // The array order fixes the WaitAny indices that RenderLoop tests: 0 is stop and 1 is
         // resize.
-        _waitHandles = [_stop, _mailbox.PublishedEvent, _resize];
+        _waitHandles = [_stop, _resize, _mailbox.PublishedEvent];
 
         // If anything fails while building the device-bound pipeline, release it
         // here (it is rebuilt on the next attempt).
@@ -567,16 +567,17 @@ internal sealed class D3DRenderer : IDisposable
                     // because Clamp bounds the value to 1..250 first.
                     timeoutMs = (int)Math.Clamp(untilDue * 1000 / Stopwatch.Frequency + 1, 1, 250);
                 }
-                // Handle order decides priority: index 0 is stop, 1 is a published frame and 2 is
-                // a resize. WaitAny reports the lowest signaled index, so a stop request wins over
-                // pending frames. A timeout or a frame wakeup falls through to the same handling
-                // below.
+                // Handle order decides priority: index 0 is stop, 1 is a resize and 2 is a
+                // published frame. WaitAny reports the lowest signaled index, so a stop request
+                // wins over everything and a resize over frames that keep arriving; the frame
+                // event stays set for the next wait. A timeout or a frame wakeup falls through to
+                // the same handling below.
                 int signaled = WaitHandle.WaitAny(_waitHandles, timeoutMs);
                 if (signaled == 0)
                 {
                     break; // stop
                 }
-                if (signaled == 2)
+                if (signaled == 1)
                 {
                     ApplyResize(); // resize changes the client area: repaint it
                     present = true;

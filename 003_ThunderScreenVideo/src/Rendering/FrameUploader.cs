@@ -347,6 +347,8 @@ internal sealed class FrameUploader : IDisposable
             _ => (Format.B8G8R8A8_UNorm, [Format.B8G8R8A8_UNorm]),
         };
         var (single, viewFormats) = formats;
+        ID3D11Texture2D? texture = null;
+        var views = new ID3D11ShaderResourceView[viewFormats.Length];
         try
         {
             // Both bits must be present; the native NV12/YUY2 format also has to be sampleable
@@ -366,8 +368,7 @@ internal sealed class FrameUploader : IDisposable
                 BindFlags.ShaderResource,
                 Vortice.Direct3D11.ResourceUsage.Default,
                 CpuAccessFlags.None);
-            var texture = device.CreateTexture2D(description);
-            var views = new ID3D11ShaderResourceView[viewFormats.Length];
+            texture = device.CreateTexture2D(description);
             for (var i = 0; i < viewFormats.Length; i++)
             {
                 // For NV12 the R8 view reads the luma plane and the R8G8 view reads the chroma
@@ -380,7 +381,9 @@ internal sealed class FrameUploader : IDisposable
         catch (Exception exception)
         {
             // Any creation failure leaves the uploader on the CPU path alone instead of failing
-            // the stream.
+            // the stream; what was created before the failure is released.
+            foreach (var view in views) view?.Dispose();
+            texture?.Dispose();
             Logger.Warning(exception, "GPU working texture for {Format} unavailable ({HResult}); using the CPU path", single, HResultFormatter.Format(exception.HResult));
             return (null, []);
         }

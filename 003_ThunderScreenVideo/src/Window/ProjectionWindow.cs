@@ -282,10 +282,10 @@ public sealed partial class ProjectionWindow : IDisposable
             {
                 int vk = (int)wParam;
                 // The key is read on every keydown, so a new FullscreenKey applies to the next
-                // press.
+                // press. Bit 30 of lParam marks an auto-repeat, so a held key toggles only once.
                 if (vk == FullscreenKey)
                 {
-                    ApplyFullscreen(!IsFullscreen);
+                    if (((long)lParam & (1 << 30)) == 0) ApplyFullscreen(!IsFullscreen);
                     return 0;
                 }
                 if (vk == 0x1B && IsFullscreen)   // Esc leaves fullscreen and is not forwarded while fullscreen
@@ -302,7 +302,7 @@ public sealed partial class ProjectionWindow : IDisposable
                 bool altDown = ((long)lParam & (1 << 29)) != 0;
                 if (((int)wParam == NativeWindow.VkReturn && altDown) || ((int)wParam == FullscreenKey && !altDown))   // Alt+Enter, or the fullscreen key arriving as a system key without Alt
                 {
-                    ApplyFullscreen(!IsFullscreen);
+                    if (((long)lParam & (1 << 30)) == 0) ApplyFullscreen(!IsFullscreen);   // not on auto-repeat
                     return 0;
                 }
                 // Breaking instead of returning lets DefWindowProc turn Alt+F4 into WM_CLOSE,
