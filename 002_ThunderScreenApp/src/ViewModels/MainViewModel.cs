@@ -507,6 +507,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     private AppSettings _settings;
     private IReadOnlyList<VideoFormat> _formats = [];
+    /// <summary>Counts format loads, so only the latest one fills the pickers and clears the busy flag.</summary>
+    private int _formatLoads;
     private bool _inputFollowsVideo;
     private bool _suppressSelectionEvents;
     private bool _audioWanted;
@@ -774,9 +776,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 return true;
 
             case HotkeyAction.ToggleProjection:
+                // Only stops, like the Stop menu item: nothing happens when no projection runs.
                 // Goes through the command so it follows CanToggle: nothing happens while busy or
                 // stopping.
-                if (!ToggleProjectionCommand.CanExecute(null))
+                if (!IsProjecting || !ToggleProjectionCommand.CanExecute(null))
                 {
                     return false;
                 }
@@ -1108,11 +1111,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
 
+        int load = ++_formatLoads;
         IsBusy = true;
         StatusText = UiText.Get("Status.LoadingFormats");
         try
         {
             EnumerationResult<VideoFormat> result = await Task.Run(() => _catalog.GetFormats(device));
+            if (load != _formatLoads)
+            {
+                return;   // a later device change owns the pickers now
+            }
+
             _formats = result.Items;
             RebuildFormatChoices();
 
@@ -1127,7 +1136,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         finally
         {
-            IsBusy = false;
+            if (load == _formatLoads)
+            {
+                IsBusy = false;
+            }
         }
     }
 
