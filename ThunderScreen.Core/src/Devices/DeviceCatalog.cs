@@ -59,26 +59,26 @@ public sealed class DeviceCatalog : IDeviceCatalog
     {
         // A second call would subscribe OnSourceChanged again and refresh twice per event.
         if (_watching)
-	    {
-	        return;
-	    }
+        {
+            return;
+        }
 
         _watching = true;
-	    foreach (IDeviceChangeSource source in _sources)
-	    {
-	        source.Changed += OnSourceChanged;
-	        source.Start();
-	    }
+        foreach (IDeviceChangeSource source in _sources)
+        {
+            source.Changed += OnSourceChanged;
+            source.Start();
+        }
     }
 
     public void Dispose()
     {
-    	foreach (IDeviceChangeSource source in _sources)
-    	{
-    	    source.Changed -= OnSourceChanged;
-    	    try { source.Dispose(); }
-    	    catch (Exception ex) { Logger.Debug(ex, "Disposing a change source failed"); }
-    	}
+        foreach (IDeviceChangeSource source in _sources)
+        {
+            source.Changed -= OnSourceChanged;
+            try { source.Dispose(); }
+            catch (Exception ex) { Logger.Debug(ex, "Disposing a change source failed"); }
+        }
 
         // Sources are detached first so no new trigger reaches the debouncer while it is being
         // disposed.
@@ -100,24 +100,24 @@ public sealed class DeviceCatalog : IDeviceCatalog
         // Serialises manual and debounced refreshes so two enumerations never interleave their
         // issue lists.
         lock (_gate)
-	    {
-	        List<EnumerationIssue> issues = new();
-	        List<VideoDeviceInfo> video = Collect("video devices", _video.EnumerateDevices, issues);
-	        // Container ids are resolved before the snapshot is published, so each published
-	        // camera carries the lookup result or an issue explaining its absence.
-	        video = video.Select(v => WithContainerId(v, issues)).ToList();
-	        List<AudioDeviceInfo> inputs = Collect("audio inputs",
-	            () => _audio.EnumerateDevices(AudioFlow.Capture, false), issues);
-	        List<AudioDeviceInfo> outputs = Collect("audio outputs",
-	            () => _audio.EnumerateDevices(AudioFlow.Render, false), issues);
-	        List<MonitorInfo> monitors = Collect("monitors", _monitors.EnumerateMonitors, issues);
+        {
+            List<EnumerationIssue> issues = new();
+            List<VideoDeviceInfo> video = Collect("video devices", _video.EnumerateDevices, issues);
+            // Container ids are resolved before the snapshot is published, so each published
+            // camera carries the lookup result or an issue explaining its absence.
+            video = video.Select(v => WithContainerId(v, issues)).ToList();
+            List<AudioDeviceInfo> inputs = Collect("audio inputs",
+                () => _audio.EnumerateDevices(AudioFlow.Capture, false), issues);
+            List<AudioDeviceInfo> outputs = Collect("audio outputs",
+                () => _audio.EnumerateDevices(AudioFlow.Render, false), issues);
+            List<MonitorInfo> monitors = Collect("monitors", _monitors.EnumerateMonitors, issues);
 
-	        // Published only after every list is built; a failing enumerator leaves its list empty
-	        // and an issue, not the previous list.
-	        Volatile.Write(ref _snapshot, new Snapshot(video, inputs, outputs, monitors, issues));
-	        Logger.Information(
-	            "Device catalog refreshed: {Video} video, {Inputs} audio inputs, {Outputs} audio outputs, {Monitors} monitors, {Issues} issue(s)",
-	            video.Count, inputs.Count, outputs.Count, monitors.Count, issues.Count);
+            // Published only after every list is built; a failing enumerator leaves its list empty
+            // and an issue, not the previous list.
+            Volatile.Write(ref _snapshot, new Snapshot(video, inputs, outputs, monitors, issues));
+            Logger.Information(
+                "Device catalog refreshed: {Video} video, {Inputs} audio inputs, {Outputs} audio outputs, {Monitors} monitors, {Issues} issue(s)",
+                video.Count, inputs.Count, outputs.Count, monitors.Count, issues.Count);
         }
     }
 
@@ -155,21 +155,21 @@ public sealed class DeviceCatalog : IDeviceCatalog
 
     private void OnDebounced()
     {
-	    // Takes and clears the mask atomically; a trigger arriving after this sets new bits for
-	    // the next debounce.
-	    int kinds = Interlocked.Exchange(ref _pendingKinds, 0);
-	    // Zero means another debounced run already consumed the bits, so no refresh or event is
-	    // raised.
-	    if (kinds == 0)
-	    {
-	        return;
-	    }
+        // Takes and clears the mask atomically; a trigger arriving after this sets new bits for
+        // the next debounce.
+        int kinds = Interlocked.Exchange(ref _pendingKinds, 0);
+        // Zero means another debounced run already consumed the bits, so no refresh or event is
+        // raised.
+        if (kinds == 0)
+        {
+            return;
+        }
 
         Logger.Information("Hotplug: {Kind}", (DeviceChangeKind)kinds);
         Refresh();
-    	// Raised outside the lock, after the new snapshot is visible, so handlers read the
-    	// refreshed lists.
-    	Changed?.Invoke(this, new DeviceCatalogChangedEventArgs((DeviceChangeKind)kinds));
+        // Raised outside the lock, after the new snapshot is visible, so handlers read the
+        // refreshed lists.
+        Changed?.Invoke(this, new DeviceCatalogChangedEventArgs((DeviceChangeKind)kinds));
     }
 
     /// <summary>
