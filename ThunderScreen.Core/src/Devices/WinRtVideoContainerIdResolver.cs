@@ -34,9 +34,9 @@ public sealed class WinRtVideoContainerIdResolver : IVideoContainerIdResolver
         TimeboxResult<Guid?> fromId = Timebox.Run(() => FromId(symbolicLink), Timeout, "ContainerId.CreateFromId");
         // A completed call without the property counts as a miss and falls through to the list
         // scan.
-        if (fromId.Succeeded && fromId.Value is { } id1)
+        if (fromId.Succeeded && fromId.Value is { } directId)
         {
-            return new ContainerIdLookup(id1, MethodCreateFromId, details);
+            return new ContainerIdLookup(directId, MethodCreateFromId, details);
         }
 
         // Each failed method adds one detail line, and the details are returned with a later
@@ -44,9 +44,9 @@ public sealed class WinRtVideoContainerIdResolver : IVideoContainerIdResolver
         details.Add(MethodCreateFromId + ": " + Describe(fromId, "no ContainerId property"));
 
         TimeboxResult<Guid?> fromList = Timebox.Run(() => FromVideoCaptureList(symbolicLink), Timeout, "ContainerId.FindAll");
-        if (fromList.Succeeded && fromList.Value is { } id2)
+        if (fromList.Succeeded && fromList.Value is { } listedId)
         {
-            return new ContainerIdLookup(id2, MethodFindAll, details);
+            return new ContainerIdLookup(listedId, MethodFindAll, details);
         }
 
         details.Add(MethodFindAll + ": " + Describe(fromList, "device not found in the VideoCapture list"));
