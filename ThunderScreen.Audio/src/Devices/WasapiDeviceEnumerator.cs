@@ -43,7 +43,7 @@ public sealed class WasapiDeviceEnumerator : IAudioDeviceEnumerator
                 {
                     using MMDevice endpoint = endpoints[i];
                     string id = endpoint.ID;
-                    devices.Add(new AudioDeviceInfo(id, endpoint.FriendlyName, flow, (AudioDeviceState)(int)endpoint.State)
+                    devices.Add(new AudioDeviceInfo(id, endpoint.FriendlyName, flow, (AudioDeviceState)endpoint.State)
                     {
                         ContainerId = endpoint.Properties.TryGetValue(ContainerIdKey, out object? container) ? ContainerIds.FromPropertyValue(container) : null,
                         IsDefault = id == defaultId,
