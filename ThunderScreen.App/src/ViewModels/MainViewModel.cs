@@ -672,7 +672,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (IsCapturingKey)
         {
             // Escape cancels key capture and leaves the binding unchanged.
-            if (virtualKey == 0x1B)
+            if (virtualKey == KeyBinding.VkEscape)
             {
                 IsCapturingKey = false;
                 return true;
