@@ -80,8 +80,8 @@ public partial class App : Application
         {
             // Resource lookups fall back to fixed text, so the box still shows when a resource is
             // missing.
-            var title = TryFindResource("Error.Generic") as string ?? "Error";
-            MessageBox.Show(title, TryFindResource("App.Title") as string ?? "ThunderScreen", MessageBoxButton.OK, MessageBoxImage.Error);
+            var message = TryFindResource("Error.Generic") as string ?? "Error";
+            MessageBox.Show(message, TryFindResource("App.Title") as string ?? "ThunderScreen", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         catch (Exception ex)
         {
