@@ -5,7 +5,7 @@ namespace ThunderScreen.App.ViewModels;
 /// <summary>Maps device/capture failures to user-facing text (Windows-style, short).</summary>
 internal static class ErrorMessages
 {
-    /// <summary>The <c>StripError</c> text for a capture failure.</summary>
+    /// <summary>The status text for a capture failure.</summary>
     public static string For(Exception? error) => error switch
     {
         DeviceAccessDeniedException { Kind: DeviceKind.VideoCapture } => UiText.Get("Error.CameraPrivacy"),
