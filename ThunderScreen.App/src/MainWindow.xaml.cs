@@ -40,7 +40,7 @@ public partial class MainWindow : Window
         try
         {
             var handle = new WindowInteropHelper(this).Handle;
-            NativeDwm.ApplyGlassTitleBar(
+            NativeDwm.ApplyDarkTitleBar(
                 handle,
                 NativeDwm.ColorRef(8, 7, 14),
                 NativeDwm.ColorRef(94, 26, 235),
