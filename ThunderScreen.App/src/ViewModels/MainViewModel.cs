@@ -884,12 +884,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 }
 
                 // Prefer the saved device, then the previously selected one, then the first.
-                VideoDeviceInfo? match = DeviceMatcher.FindVideo(Devices,
+                SelectedDevice = DeviceMatcher.FindVideo(Devices,
                     _settings.Video.DeviceId, _settings.Video.DeviceName)
                     ?? (previousId is string id ? Devices.FirstOrDefault(d => d.Id == id) : null)
                     ?? Devices.FirstOrDefault();
-
-                SelectedDevice = match;
             }
             finally
             {
