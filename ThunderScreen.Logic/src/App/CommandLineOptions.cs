@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ThunderScreen.Logic.App;
 
-/// <summary>Разбор параметров запуска.</summary>
+/// <summary>Parsing of the launch arguments.</summary>
 public sealed record CommandLineOptions(
     bool Diagnostic,
     string? DiagnosticPath,

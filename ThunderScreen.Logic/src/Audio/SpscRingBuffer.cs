@@ -5,9 +5,9 @@ using System.Threading;
 namespace ThunderScreen.Logic.Audio;
 
 /// <summary>
-/// Фиксированный ограниченный single-producer/single-consumer float-буфер audio-домена.
-/// Производитель заранее оценивает место и передает только вмещающийся пакет; обгон не
-/// перезаписывает старые данные. Потребитель вычитывает только фактически готовые семплы.
+/// A fixed, bounded single-producer/single-consumer float buffer for the audio domain.
+/// The producer checks the free space first and hands over only the batch that fits; overrunning
+/// never overwrites old data. The consumer reads only the samples that are actually ready.
 /// </summary>
 public sealed class SpscRingBuffer
 {
@@ -47,10 +47,10 @@ public sealed class SpscRingBuffer
     public int AvailableToRead => (int)(Volatile.Read(in _writeIndex) - Volatile.Read(in _readIndex));
     public int AvailableToWrite => Capacity - AvailableToRead;
 
-    /// <summary>Атомарно учитываемый общий объем выписанных в потерю семплов переполнения.</summary>
+    /// <summary>Total of overflow samples written off as lost, counted atomically.</summary>
     public long OverflowSamples => Interlocked.Read(in _overflowSamples);
 
-    /// <summary>Записывает только вмещающийся префикс, возвращает обработанное число и учитывает хвост как переполнение.</summary>
+    /// <summary>Writes only the prefix that fits, returns the number written and counts the tail as overflow.</summary>
     public int Write(ReadOnlySpan<float> samples)
     {
         // Only the producer writes this index, so a plain read is enough here.
@@ -85,7 +85,7 @@ public sealed class SpscRingBuffer
         return count;
     }
 
-    /// <summary>Читает только наличное и возвращает число фактически заполненных семплов.</summary>
+    /// <summary>Reads only what is there and returns the number of samples actually filled.</summary>
     public int Read(Span<float> destination)
     {
         var readIndex = _readIndex;
@@ -110,7 +110,7 @@ public sealed class SpscRingBuffer
         return count;
     }
 
-    /// <summary>Пропускает только фактически доступное и возвращает число пропущенных семплов.</summary>
+    /// <summary>Skips only what is actually available and returns the number of samples skipped.</summary>
     public int Skip(int count)
     {
         var readIndex = _readIndex;

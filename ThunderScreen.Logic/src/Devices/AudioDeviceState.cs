@@ -2,7 +2,7 @@ using System;
 
 namespace ThunderScreen.Logic.Devices;
 
-/// <summary>Состояния конечной точки Windows.</summary>
+/// <summary>Windows endpoint states.</summary>
 /// <remarks>
 /// Values mirror the Windows endpoint state bits, so a raw state mask can be cast directly.
 /// </remarks>
