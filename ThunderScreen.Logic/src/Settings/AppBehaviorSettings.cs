@@ -1,7 +1,7 @@
 namespace ThunderScreen.Logic.Settings;
 
 /// <summary>
-/// Comportamiento global de la aplicación.
+/// Application-wide behaviour.
 /// </summary>
 /// <remarks>
 /// Startup behaviour flags plus the UI language, stored under the camel-cased "app" key of the
@@ -9,12 +9,12 @@ namespace ThunderScreen.Logic.Settings;
 /// </remarks>
 public sealed record AppBehaviorSettings
 {
-    /// <summary>Arranca la proyección automáticamente.</summary>
+    /// <summary>Starts the projection automatically.</summary>
     public bool AutoStartProjection { get; init; } = false;
 
-    /// <summary>Muestra el panel de estadísticas al iniciar.</summary>
+    /// <summary>Shows the statistics panel at startup.</summary>
     public bool ShowStatsOnStart { get; init; } = false;
 
-    /// <summary>Idioma de la aplicación; por defecto español.</summary>
+    /// <summary>Application language; Spanish by default.</summary>
     public string Language { get; init; } = "es";
 }

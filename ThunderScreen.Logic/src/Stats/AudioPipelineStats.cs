@@ -1,45 +1,45 @@
 namespace ThunderScreen.Logic.Stats;
 
 /// <summary>
-/// Instantánea inmutable del estado de la cadena de audio.
+/// Immutable snapshot of the audio chain's state.
 /// </summary>
 public sealed record AudioPipelineStats
 {
-    /// <summary>Dispositivo de entrada activo.</summary>
+    /// <summary>Active input device.</summary>
     public string Input { get; init; } = "—";
 
-    /// <summary>Dispositivo de salida activo.</summary>
+    /// <summary>Active output device.</summary>
     public string Output { get; init; } = "—";
 
-    /// <summary>Frecuencia de muestreo de la entrada (Hz).</summary>
+    /// <summary>Input sample rate (Hz).</summary>
     public int InputSampleRate { get; init; } = 0;
 
-    /// <summary>Frecuencia de muestreo de la salida (Hz), puede diferir por resampling.</summary>
+    /// <summary>Output sample rate (Hz); may differ because of resampling.</summary>
     public int OutputSampleRate { get; init; } = 0;
 
-    /// <summary>Nivel actual del búfer medido en milisegundos de audio.</summary>
+    /// <summary>Current buffer level, measured in milliseconds of audio.</summary>
     public double BufferLevelMs { get; init; } = 0.0;
 
-    /// <summary>Objetivo de búfer en milisegundos.</summary>
+    /// <summary>Buffer target in milliseconds.</summary>
     public double BufferTargetMs { get; init; } = 0.0;
 
-    /// <summary>Deriva entre relojes en partes por millón.</summary>
+    /// <summary>Drift between the clocks in parts per million.</summary>
     public double DriftPpm { get; init; } = 0.0;
 
-    /// <summary>Número total de underruns producidos.</summary>
+    /// <summary>Total number of underruns.</summary>
     public long Underruns { get; init; } = 0;
 
-    /// <summary>Muestras descartadas por desbordamiento del búfer.</summary>
+    /// <summary>Samples dropped because the buffer overflowed.</summary>
     public long OverflowSamples { get; init; } = 0;
 
-    /// <summary>Número de hard resyncs disparados.</summary>
+    /// <summary>Number of hard resyncs triggered.</summary>
     public long HardResyncs { get; init; } = 0;
 
-    /// <summary>Discontinuidades detectadas.</summary>
+    /// <summary>Discontinuities detected.</summary>
     public long Discontinuities { get; init; } = 0;
 
     /// <summary>
-    /// Texto informativo corto para tooltips o resumen, con formato Invariant.
+    /// Short informative text for tooltips or a summary, formatted with the invariant culture.
     /// </summary>
     public override string ToString() =>
         FormattableString.Invariant(

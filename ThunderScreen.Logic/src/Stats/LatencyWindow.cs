@@ -1,14 +1,14 @@
 namespace ThunderScreen.Logic.Stats;
 
 /// <summary>
-/// Ventana deslizante de tamaño fijo sobre la que se calculan percentiles de latencia.
-/// Una muestra se acumula sin asignaciones (buffer circular); la ordenación solo ocurre al
-/// llamar a <see cref="Percentile"/>.
+/// Fixed-size sliding window over which latency percentiles are computed.
+/// A sample is added without allocations (circular buffer); sorting happens only when
+/// <see cref="Percentile"/> is called.
 /// </summary>
 public sealed class LatencyWindow
 {
     private readonly long[] _samples;
-    private long _count; // `_samples[_count % length]` es el próximo hueco libre.
+    private long _count; // `_samples[_count % length]` is the next free slot.
 
     public LatencyWindow(int capacity = 256)
     {
@@ -17,7 +17,7 @@ public sealed class LatencyWindow
     }
 
     /// <summary>
-    /// Añade una muestra de latencia, sobrescribiendo la más antigua cuando la ventana está llena.
+    /// Adds a latency sample, overwriting the oldest one when the window is full.
     /// </summary>
     public void Add(long value)
     {
@@ -29,8 +29,8 @@ public sealed class LatencyWindow
     }
 
     /// <summary>
-    /// Percentil <paramref name="percentile"/> (0..100) por rango ordenado sobre las muestras de la
-    /// ventana. Devuelve 0 cuando no hay muestras.
+    /// Percentile <paramref name="percentile"/> (0..100) by rank over the window's sorted
+    /// samples. Returns 0 when there are no samples.
     /// </summary>
     public long Percentile(double percentile)
     {
@@ -52,6 +52,6 @@ public sealed class LatencyWindow
         return snapshot[Math.Clamp(rank, 0, capacity - 1)];
     }
 
-    /// <summary>Limpia la ventana para que los percentiles reflejen solo muestras nuevas.</summary>
+    /// <summary>Clears the window so the percentiles reflect only new samples.</summary>
     public void Clear() => Interlocked.Exchange(ref _count, 0);
 }

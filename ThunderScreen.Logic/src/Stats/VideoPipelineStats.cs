@@ -1,66 +1,66 @@
 namespace ThunderScreen.Logic.Stats;
 
 /// <summary>
-/// Instantánea inmutable del estado del pipeline de vídeo.
+/// Immutable snapshot of the video pipeline's state.
 /// </summary>
 public sealed record VideoPipelineStats
 {
-    /// <summary>Cuadros por segundo recibidos.</summary>
+    /// <summary>Frames received per second.</summary>
     public double InputFps { get; init; } = 0.0;
 
-    /// <summary>Fotogramas efectivos presentados por segundo.</summary>
+    /// <summary>Frames actually presented per second.</summary>
     public double PresentedFps { get; init; } = 0.0;
 
-    /// <summary>Total acumulado de fotogramas recibidos.</summary>
+    /// <summary>Running total of frames received.</summary>
     public long FramesReceived { get; init; } = 0;
 
-    /// <summary>Total acumulado de fotogramas efectivamente mostrados.</summary>
+    /// <summary>Running total of frames actually shown.</summary>
     public long FramesPresented { get; init; } = 0;
 
-    /// <summary>Fotogramas descartados.</summary>
+    /// <summary>Frames dropped.</summary>
     public long FramesDropped { get; init; } = 0;
 
-    /// <summary>Fotogramas salteados.</summary>
+    /// <summary>Frames skipped.</summary>
     public long FramesSkipped { get; init; } = 0;
 
-    /// <summary>Latencia media en milisegundos.</summary>
+    /// <summary>Average latency in milliseconds.</summary>
     public double LatencyAverageMs { get; init; } = 0.0;
 
-    /// <summary>Latencia máxima observada en milisegundos.</summary>
+    /// <summary>Highest latency observed, in milliseconds.</summary>
     public double LatencyMaxMs { get; init; } = 0.0;
 
-    /// <summary>Percentil 95 de la latencia en milisegundos.</summary>
+    /// <summary>95th percentile of the latency, in milliseconds.</summary>
     public double LatencyP95Ms { get; init; } = 0.0;
 
-    /// <summary>Fotogramas descartados por segundo.</summary>
+    /// <summary>Frames dropped per second.</summary>
     public double DroppedPerSecond { get; init; } = 0.0;
 
-    /// <summary>Estado de V-Sync.</summary>
+    /// <summary>V-Sync state.</summary>
     public bool VSync { get; init; } = true;
 
-    /// <summary>Estado de pantalla completa.</summary>
+    /// <summary>Fullscreen state.</summary>
     public bool Fullscreen { get; init; } = false;
 
-    /// <summary>True cuando se presenta sin V-Sync, aceptando tearing.</summary>
+    /// <summary>True when presenting without V-Sync, accepting tearing.</summary>
     public bool TearingActive { get; init; } = false;
 
-    /// <summary>Etiqueta de la ruta de subida activa.</summary>
+    /// <summary>Label of the active upload path.</summary>
     public string UploadPath { get; init; } = "—";
 
-    /// <summary>Formato activo del dispositivo.</summary>
+    /// <summary>The device's active format.</summary>
     public string ActiveFormat { get; init; } = "—";
 
-    /// <summary>Espacio de color activo.</summary>
+    /// <summary>Active colour space.</summary>
     public string ColorSpace { get; init; } = "—";
 
-    /// <summary>Nombre del adaptador de vídeo.</summary>
+    /// <summary>Name of the video adapter.</summary>
     public string Adapter { get; init; } = "—";
 
-    /// <summary>Tiempo en ms desde el último fotograma recibido; -1 si aún no hubo ninguno.</summary>
+    /// <summary>Time in ms since the last frame received; -1 if there has been none yet.</summary>
     public double MillisecondsSinceLastFrame { get; init; } = -1.0;
 
     /// <summary>
-    /// Texto informativo corto para tooltips o resumen, con formato Invariant.
+    /// Short informative text for tooltips or a summary, formatted with the invariant culture.
     /// </summary>
     public override string ToString() =>
         FormattableString.Invariant(

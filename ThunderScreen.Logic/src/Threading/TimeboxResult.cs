@@ -1,15 +1,15 @@
 namespace ThunderScreen.Logic.Threading;
 
 /// <summary>
-/// Resultado de una operación ejecutada por <see cref="DeadlineExecutor"/>.
-/// Si no se completa dentro del timebox, <see cref="Outcome"/> indica el motivo y <see cref="Error"/>
-/// puede llevar la excepción asociada.
+/// Result of an operation run by <see cref="Timebox"/>.
+/// If it does not complete within the timebox, <see cref="Outcome"/> gives the reason and <see cref="Error"/>
+/// may carry the exception involved.
 /// </summary>
-/// <typeparam name="T">Tipo del valor devuelto por la operación cuando se completa a tiempo.</typeparam>
+/// <typeparam name="T">Type of the value the operation returns when it completes in time.</typeparam>
 public sealed record TimeboxResult<T>(TimeboxOutcome Outcome, T? Value, Exception? Error)
 {
     /// <summary>
-    /// Marca <c>true</c> únicamente cuando <see cref="Outcome"/> es <see cref="TimeboxOutcome.Completed"/>.
+    /// <c>true</c> only when <see cref="Outcome"/> is <see cref="TimeboxOutcome.Completed"/>.
     /// </summary>
     public bool Succeeded => Outcome is TimeboxOutcome.Completed;
 }
