@@ -1,21 +1,21 @@
 namespace ThunderScreen.Logic.Video;
 
 /// <summary>
-/// Combina o espaço de cor declarado pelo driver com a escolha do utilizador. Pura:
-/// recebe o formato e a escolha, devolve o espaço efetivo e a justificação.
+/// Combines the colour space the driver declares with the user's choice. Pure:
+/// takes the format and the choice, returns the effective space and the reasoning.
 ///
-/// A justificação conta o percurso inteiro — «matriz declarada» não é a mesma coisa que
-/// «não declarado, inferido por altura». Assim a UI nunca diz «BT.709» como declarado
-/// quando, na verdade, ficou por adivinhar.
+/// The reasoning tells the whole path — "matrix declared" is not the same thing as
+/// "not declared, inferred from height". That way the UI never calls "BT.709" declared
+/// when, in fact, it was left to a guess.
 /// </summary>
 public static class ColorSpaceResolver
 {
     /// <summary>
-    /// Limiar a partir do qual um sinal é tratado como HD: 720 linhas, ou seja, 720p.
+    /// Threshold from which a signal is treated as HD: 720 lines, that is, 720p.
     /// </summary>
     public const int HdMinHeight = 720;
 
-    /// <summary>Resolve o espaço efetivo, com a justificação de cada decisão.</summary>
+    /// <summary>Resolves the effective space, with the reasoning for each decision.</summary>
     public static EffectiveColorSpace Resolve(VideoFormat format, ColorMatrixSetting matrixSetting, ColorRangeSetting rangeSetting)
     {
         // Manual matrix and range settings override whatever the driver declares. In automatic
@@ -32,8 +32,8 @@ public static class ColorSpaceResolver
             ColorMatrixSetting.Bt709 => (ColorMatrix.Bt709, "matrix: manual BT.709"),
             ColorMatrixSetting.Bt601 => (ColorMatrix.Bt601, "matrix: manual BT.601"),
 
-            // Automático: sem declaração, infere pela altura; BT.601 declarado em HD é tratado
-            // como BT.709; qualquer outra declaração é respeitada.
+            // Automatic: with no declaration, infer from the height; BT.601 declared on HD is treated
+            // as BT.709; any other declaration is respected.
             _ => format.Matrix switch
             {
                 ColorMatrix.Unknown => hd
@@ -63,10 +63,10 @@ public static class ColorSpaceResolver
     }
 }
 
-/// <summary>O espaço de cor efetivo e o percurso que produziu essa escolha.</summary>
+/// <summary>The effective colour space and the path that produced that choice.</summary>
 public readonly record struct EffectiveColorSpace(ColorMatrix Matrix, ColorRange Range, string Reason)
 {
-    /// <summary>Forma curta, para a UI. Exemplos: «BT.709 · Limited».</summary>
+    /// <summary>Short form, for the UI. Examples: "BT.709 · Limited".</summary>
     public string Describe()
     {
         // Matrices without a label here show as "?".

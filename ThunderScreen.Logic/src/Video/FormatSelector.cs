@@ -1,20 +1,20 @@
 namespace ThunderScreen.Logic.Video;
 
 /// <summary>
-/// O pedido que <see cref="FormatSelector.Select"/> resolve.
+/// The request that <see cref="FormatSelector.Select"/> resolves.
 /// <para>
-/// O pedido é OU <see cref="FormatMode.Automatic"/> (e então todos os outros campos são
-/// ignorados) OU <see cref="FormatMode.Manual"/> com o tuplo completo
+/// The request is EITHER <see cref="FormatMode.Automatic"/> (and then every other field is
+/// ignored) OR <see cref="FormatMode.Manual"/> with the complete tuple
 /// (Width, Height, FrameRate, Subtype).
 /// </para>
 /// </summary>
-/// <param name="Mode">Automático ou manual.</param>
-/// <param name="Width">Vigente só com <see cref="FormatMode.Manual"/>; ignorado com <see cref="FormatMode.Automatic"/>.</param>
-/// <param name="Height">Vigente só com <see cref="FormatMode.Manual"/>.</param>
-/// <param name="FrameRate">Vigente só com <see cref="FormatMode.Manual"/>.</param>
+/// <param name="Mode">Automatic or manual.</param>
+/// <param name="Width">In effect only with <see cref="FormatMode.Manual"/>; ignored with <see cref="FormatMode.Automatic"/>.</param>
+/// <param name="Height">In effect only with <see cref="FormatMode.Manual"/>.</param>
+/// <param name="FrameRate">In effect only with <see cref="FormatMode.Manual"/>.</param>
 /// <param name="Subtype">
-/// Vigente só com <see cref="FormatMode.Manual"/>; <see cref="FormatSelector.FindExact"/>
-/// compara por igualdade literal.
+/// In effect only with <see cref="FormatMode.Manual"/>; <see cref="FormatSelector.FindExact"/>
+/// compares by literal equality.
 /// </param>
 public sealed record FormatRequest(
     FormatMode Mode,
@@ -23,7 +23,7 @@ public sealed record FormatRequest(
     FrameRate FrameRate = default,
     VideoSubtype Subtype = VideoSubtype.Other)
 {
-    /// <summary>O pré-definido — dispensa parâmetros.</summary>
+    /// <summary>The default — needs no parameters.</summary>
     public static FormatRequest Automatic { get; } = new(
         Mode: FormatMode.Automatic,
         Width: 0,
@@ -31,7 +31,7 @@ public sealed record FormatRequest(
         FrameRate: default,
         Subtype: VideoSubtype.Other);
 
-    /// <summary>Cria um pedido manual com o tuplo completo.</summary>
+    /// <summary>Creates a manual request with the complete tuple.</summary>
     public static FormatRequest ManualFormat(int width, int height, FrameRate frameRate, VideoSubtype subtype) =>
         new(
             Mode: FormatMode.Manual,
@@ -42,41 +42,41 @@ public sealed record FormatRequest(
 }
 
 /// <summary>
-/// O resultado de <see cref="FormatSelector.Select"/>.
+/// The result of <see cref="FormatSelector.Select"/>.
 /// <para>
-/// <c>FellBackToAutomatic</c> diz ao chamador, explicitamente, se a escolha manual foi
-/// honrada ou recusada.
+/// <c>FellBackToAutomatic</c> tells the caller, explicitly, whether the manual choice was
+/// honoured or refused.
 /// </para>
 /// </summary>
-/// <param name="Format">O formato escolhido.</param>
-/// <param name="FellBackToAutomatic">Verdadeiro quando o pedido era manual mas o formato não existe — o
-/// chamador decide se informa o utilizador ou se aceita em silêncio.</param>
+/// <param name="Format">The chosen format.</param>
+/// <param name="FellBackToAutomatic">True when the request was manual but the format does not exist — the
+/// caller decides whether to tell the user or accept it silently.</param>
 public sealed record FormatSelection(VideoFormat Format, bool FellBackToAutomatic);
 
 /// <summary>
-/// Resolve o formato a entregar. Pura — recebe a lista de formatos nativos e devolve um
-/// (ou nenhum). Testável sem câmara.
+/// Resolves the format to deliver. Pure — takes the list of native formats and returns one
+/// (or none). Testable without a camera.
 /// </summary>
 public static class FormatSelector
 {
-    /// <summary>Altura a partir da qual um formato não comprimido, à mesma taxa de quadros,
-    /// é preferido ao comprimido escolhido (ou a altura deste, se for menor).</summary>
+    /// <summary>Height from which an uncompressed format, at the same frame rate,
+    /// is preferred to the chosen compressed one (or that one's height, if lower).</summary>
     public const int UncompressedPreferenceMinHeight = 1080;
 
     /// <summary>
-    /// Resolve o formato a entregar de acordo com o pedido.
+    /// Resolves the format to deliver according to the request.
     ///
     /// <para>
-    /// Modo <see cref="FormatMode.Automatic"/>: <see cref="SelectAutomatic"/>.
+    /// <see cref="FormatMode.Automatic"/> mode: <see cref="SelectAutomatic"/>.
     /// </para>
     /// <para>
-    /// <see cref="FormatMode.Manual"/>: procura o modo exato (<see cref="FindExact"/>). Quando
-    /// não há correspondência — o formato gravado numa sessão anterior deixou de existir, ou o
-    /// driver mudou — cai para <see cref="SelectAutomatic"/>. O chamador recebe
-    /// <c>FellBackToAutomatic=true</c> e pode emitir um aviso de diagnóstico.
+    /// <see cref="FormatMode.Manual"/>: looks for the exact mode (<see cref="FindExact"/>). When
+    /// there is no match — the format saved in an earlier session no longer exists, or the
+    /// driver changed — falls back to <see cref="SelectAutomatic"/>. The caller receives
+    /// <c>FellBackToAutomatic=true</c> and may issue a diagnostic warning.
     /// </para>
     /// </summary>
-    /// <exception cref="ArgumentNullException"><paramref name="formats"/> ou <paramref name="request"/> é nulo.</exception>
+    /// <exception cref="ArgumentNullException"><paramref name="formats"/> or <paramref name="request"/> is null.</exception>
     public static FormatSelection Select(IEnumerable<VideoFormat> formats, FormatRequest request)
     {
         ArgumentNullException.ThrowIfNull(formats);
@@ -88,9 +88,9 @@ public static class FormatSelector
 
         if (request.Mode == FormatMode.Manual)
         {
-            // Candidato exato: corre a mesma usability (renderable, resolução válida, fps
-            // válida) que o automático e igualdade literal em tupla. Sem casamento, degrada
-            // para automático e sinaliza no retorno.
+            // Exact candidate: runs the same usability check (renderable, valid resolution, valid
+            // fps) as automatic, and literal tuple equality. With no match, it degrades
+            // to automatic and flags it in the result.
             var manual = FindExact(
                 all,
                 width: request.Width,
@@ -113,15 +113,15 @@ public static class FormatSelector
         format.IsRenderable && format.Width > 0 && format.Height > 0 && format.FrameRate.IsValid;
 
     /// <summary>
-    /// Seleciona automaticamente entre os formatos utilizáveis. A regra, em ordem:
+    /// Selects automatically among the usable formats. The rule, in order:
     /// <list type="number">
-    /// <item><description>Maior taxa de quadros, depois maior área, depois maior largura,
-    ///   e por fim o melhor subtipo (<see cref="SubtypeRank"/>).</description></item>
-    /// <item><description>Se o vencedor for comprimido, prefere um não comprimido com a mesma
-    ///   taxa de quadros e altura de pelo menos <see cref="UncompressedPreferenceMinHeight"/>
-    ///   (ou a do vencedor, se for menor).</description></item>
+    /// <item><description>Highest frame rate, then largest area, then largest width,
+    ///   and finally the best subtype (<see cref="SubtypeRank"/>).</description></item>
+    /// <item><description>If the winner is compressed, prefers an uncompressed one with the same
+    ///   frame rate and a height of at least <see cref="UncompressedPreferenceMinHeight"/>
+    ///   (or the winner's, if lower).</description></item>
     /// </list>
-    /// Devolve <c>null</c> quando não há nenhum formato utilizável.
+    /// Returns <c>null</c> when there is no usable format.
     /// </summary>
     public static VideoFormat SelectAutomatic(IEnumerable<VideoFormat> formats)
     {
@@ -224,8 +224,8 @@ public static class FormatSelector
         return best;
     }
 
-    /// <summary>Indica se o formato é provavelmente NV12/Full descodificado a partir de um MJPG
-    /// com o mesmo modo (largura, altura e taxa de quadros).</summary>
+    /// <summary>Whether the format is likely NV12/Full decoded from an MJPG
+    /// with the same mode (width, height and frame rate).</summary>
     public static bool IsLikelyDecodedFromMjpg(VideoFormat format, IEnumerable<VideoFormat> allFormats)
     {
         ArgumentNullException.ThrowIfNull(format);
@@ -237,7 +237,7 @@ public static class FormatSelector
     }
 
     /// <summary>
-    /// Ordem de preferência dos subtipos no desempate — menor é melhor.
+    /// Preference order of the subtypes in a tie-break — lower is better.
     /// </summary>
     public static int SubtypeRank(VideoSubtype subtype, bool likelyDecodedFromMjpg = false) =>
         subtype switch

@@ -3,8 +3,8 @@ using System.Globalization;
 namespace ThunderScreen.Logic.Video;
 
 /// <summary>
-/// Taxa de quadros como fração (numerador / denominador). Valor imutável, comparável
-/// e testável sem hardware.
+/// Frame rate as a fraction (numerator / denominator). An immutable value, comparable
+/// and testable without hardware.
 /// </summary>
 public readonly struct FrameRate : IEquatable<FrameRate>, IComparable<FrameRate>
 {
