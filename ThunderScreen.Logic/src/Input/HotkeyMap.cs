@@ -2,7 +2,7 @@ namespace ThunderScreen.Logic.Input;
 
 /// <summary>
 /// Maps keyboard events to actions: virtual key plus modifier combination → action. Pure logic,
-/// table-tested against every spec keybinding (<c>directives/07-ergonomics.md</c>).
+/// table-tested against every keybinding.
 /// </summary>
 public static class HotkeyMap
 {

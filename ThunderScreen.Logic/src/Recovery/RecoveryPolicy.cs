@@ -37,7 +37,7 @@ public enum RecoveryAction
 /// <remarks>
 /// Pure by design: the policy is where a wrong answer costs most — retrying forever wedges a
 /// broadcast machine, giving up when a retry would have worked leaves video dead — and it is
-/// table-testable with no Win32 in sight (<c>directives/08-safety.md</c>).
+/// table-testable with no Win32 in sight.
 /// </remarks>
 public static class RecoveryPolicy
 {

@@ -10,7 +10,7 @@ namespace ThunderScreen.Logic.Rendering;
 /// <para>
 /// Relevant settings must apply to the <i>next</i> frame rather than the next pipeline restart —
 /// switching scaling, present mode, colour matrix or delay should not restart capture, decode or
-/// present (<c>directives/06-rendering.md</c>).
+/// present.
 /// </para>
 /// <para>
 /// Plain atomic reads rather than a settings lock, because the render loop reads this at high Hz

@@ -3,7 +3,7 @@ namespace ThunderScreen.Logic.Rendering;
 /// <summary>
 /// Computes the destination rectangle — and, when the source must be cropped, the part of it shown —
 /// for each scaling mode, for both the fullscreen output and the small preview circle, which share
-/// this one calculation by passing their own target size (<c>directives/06-rendering.md</c>).
+/// this one calculation by passing their own target size.
 /// </summary>
 /// <remarks>
 /// Pure and standalone: plain numbers in, plain numbers out, nothing below it on the dependency

@@ -6,7 +6,7 @@ using ThunderScreen.Logic.Audio;
 namespace ThunderScreen.Logic.Settings;
 
 /// <summary>
-/// USER-6: round-trip the settings document to JSON text.
+/// Round-trip the settings document to JSON text.
 /// </summary>
 public static class AppSettingsSerializer
 {
@@ -33,7 +33,7 @@ public static class AppSettingsSerializer
     }
 
     /// <summary>
-    /// Bring loaded values back inside their documented ranges (step 28): a settings
+    /// Bring loaded values back inside their documented ranges: a settings
     /// file from a future/edited build must not store an out-of-range audio offset.
     /// </summary>
     public static AppSettings Normalize(AppSettings settings)
@@ -56,7 +56,7 @@ public static class AppSettingsSerializer
             normalized[outputId] = Math.Clamp(offset, -300, 300);
         }
 
-        // STREAM-BE-13: an unknown/removed action name must not silently default to
+        // An unknown/removed action name must not silently default to
         // a no-op binding (that would make the hotkey unusable forever).
         KeyBinding toggle;
         // A binding is kept only when its key passes KeyBinding.IsAllowed and its name is not

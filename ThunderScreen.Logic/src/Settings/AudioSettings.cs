@@ -5,9 +5,9 @@ using ThunderScreen.Logic.Audio;
 namespace ThunderScreen.Logic.Settings;
 
 /// <summary>
-/// Audio device + behaviour settings (USER-6, Spec 03 A-10). Device IDs are persisted
+/// Audio device + behaviour settings. Device IDs are persisted
 /// and re-matched by ID **and** friendly name at startup; unavailable devices degrade
-/// to the default (STREAM-BE-12, Spec 15).
+/// to the default.
 /// </summary>
 public sealed record AudioSettings
 {
@@ -25,7 +25,7 @@ public sealed record AudioSettings
 
     /// <summary>
     /// Default: route capture audio from the input that is connected to the current
-    /// video input (or only input) — Audio runtime rev 7, USER-6.
+    /// video input (or only input).
     /// </summary>
     public bool InputFollowsVideo { get; init; } = true;
 
@@ -44,24 +44,24 @@ public sealed record AudioSettings
 
     /// <summary>
     /// Legacy session mute flag; retained only to preserve older files and avoid
-    /// rewriting mute state into the pass-through DSP gain (STREAM-BE-31).
+    /// rewriting mute state into the pass-through DSP gain.
     /// </summary>
     public bool Muted { get; init; }
 
-    /// <summary>DSP gain in dB applied to PCM before the ring (§03 9.4). Clamped to 0–12 dB on load; no auto-gain (STREAM-BE-31).</summary>
+    /// <summary>DSP gain in dB applied to PCM before the ring. Clamped to 0–12 dB on load; no auto-gain.</summary>
     public double GainDb { get; init; }
 
-    /// <summary>Stereo balance: −1 = left, 0 = center, +1 = right, applied in DSP (§03 9.8, STREAM-BE-31).</summary>
+    /// <summary>Stereo balance: −1 = left, 0 = center, +1 = right, applied in DSP.</summary>
     public double Balance { get; init; }
 
-    /// <summary>Mono mix toggle in DSP after balance when enabled (§03 9.9, STREAM-BE-31).</summary>
+    /// <summary>Mono mix toggle in DSP after balance when enabled.</summary>
     public bool Mono { get; init; }
 
-    /// <summary>Capture-to-render buffer profile (§03 9.7, STREAM-BE-40).</summary>
+    /// <summary>Capture-to-render buffer profile.</summary>
     public AudioBufferProfile BufferProfile { get; init; } =
         AudioBufferProfile.Normal;
 
-    /// <summary>A/V offset in ms, stored per output device id (§03 9.6; clamped ±300).</summary>
+    /// <summary>A/V offset in ms, stored per output device id (clamped ±300).</summary>
     /// <remarks>
     /// Keyed by output, so each audio output keeps its own sync offset in whole milliseconds; enums
     /// here are written as names, not numbers.

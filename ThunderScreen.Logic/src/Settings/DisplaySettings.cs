@@ -3,13 +3,13 @@ using ThunderScreen.Logic.Video;
 
 namespace ThunderScreen.Logic.Settings;
 
-/// <summary>Display target and rendering settings (USER-6, USER-7, RENDER-*).</summary>
+/// <summary>Display target and rendering settings.</summary>
 public sealed record DisplaySettings
 {
     /// <summary>
     /// Monitor device name ("\\.\DISPLAY2"); null = the display the window is on.
-    /// Matched by DXGI device name, never by handle (USER-7, DXGI-01) and degraded
-    /// with visible status when disconnected (STREAM-BE-25).
+    /// Matched by DXGI device name, never by handle, and degraded
+    /// with visible status when disconnected.
     /// </summary>
     public string? MonitorDeviceName { get; init; }
 
@@ -26,7 +26,7 @@ public sealed record DisplaySettings
     /// </summary>
     public bool StartFullscreen { get; init; } = true;
 
-    /// <summary>SDR range interpretation (RENDER-2).</summary>
+    /// <summary>SDR range interpretation.</summary>
     /// <remarks>
     /// Colour range and matrix are saved as enum names, so renaming a member breaks reading older
     /// files.
@@ -34,7 +34,7 @@ public sealed record DisplaySettings
     public ColorRangeSetting ColorRange { get; init; } =
         ColorRangeSetting.Auto;
 
-    /// <summary>SDR matrix interpretation (RENDER-3) — "black/static" symptom (§15 R5).</summary>
+    /// <summary>SDR matrix interpretation — "black/static" symptom.</summary>
     public ColorMatrixSetting ColorMatrix { get; init; } =
         ColorMatrixSetting.Auto;
 }

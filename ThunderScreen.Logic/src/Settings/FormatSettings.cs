@@ -4,8 +4,7 @@ namespace ThunderScreen.Logic.Settings;
 
 /// <summary>
 /// Device-specific negotiation choices. Fourcc + width + height + fps are stored
-/// together precisely so reconnects never assume the same mode works
-/// (DEVICE-JSON-01, STREAM-BE-03).
+/// together precisely so reconnects never assume the same mode works.
 /// </summary>
 public sealed record FormatSettings
 {

@@ -1,7 +1,7 @@
 namespace ThunderScreen.Logic.Settings;
 
 /// <summary>
-/// Customisable hotkeys (USER-2, A-11). Defaults to <see cref="KeyBinding.DefaultFullscreen"/>.
+/// Customisable hotkeys. Defaults to <see cref="KeyBinding.DefaultFullscreen"/>.
 /// </summary>
 public sealed record HotkeySettings
 {

@@ -6,9 +6,9 @@ using ThunderScreen.Logic.Errors;
 namespace ThunderScreen.Logic.Settings;
 
 /// <summary>
-/// Settings under <c>%APPDATA%\ThunderScreen\settings.json</c> (USER-6). Corrupt or
+/// Settings under <c>%APPDATA%\ThunderScreen\settings.json</c>. Corrupt or
 /// missing files degrade to defaults with visible status, and the corrupt file is set
-/// aside rather than silently erased (STREAM-BE-12).
+/// aside rather than silently erased.
 /// </summary>
 public sealed class JsonSettingsStore : ISettingsStore
 {
