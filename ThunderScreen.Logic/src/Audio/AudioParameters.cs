@@ -22,7 +22,7 @@ public sealed class AudioParameters
     /// Holds the AudioBufferProfile value in milliseconds; the enum is cast straight to and from
     /// this int.
     /// </summary>
-    int _bufferMs = 20;
+    int _bufferMs = (int)AudioBufferProfile.Normal;
     // A/V offset — positive values are added to the target buffer (delays the audio to align the sound with the image).
     int _avOffsetMs;
     float _gainDb;             // [0, 12]

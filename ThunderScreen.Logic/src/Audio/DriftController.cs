@@ -16,11 +16,11 @@ public sealed class DriftController
     public const double DefaultHardResyncMs = 50;
 
     /// <summary>
-    /// Defaults match the public Default constants; keep them in step when changing either.
+    /// Defaults are the public Default constants.
     /// </summary>
     public DriftController(
-        double kp = 100, double ki = 1,
-        double alpha = 0.01, double maxPpm = 2000, double hardResyncMs = 50)
+        double kp = DefaultKp, double ki = DefaultKi,
+        double alpha = DefaultAlpha, double maxPpm = DefaultMaxPpm, double hardResyncMs = DefaultHardResyncMs)
     {
         _kp = kp;
         _ki = ki;
