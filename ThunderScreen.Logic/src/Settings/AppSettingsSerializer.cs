@@ -75,7 +75,7 @@ public static class AppSettingsSerializer
         // version 1.
         return settings with
         {
-            Version = 1,
+            Version = AppSettings.CurrentVersion,
             Video = video,
             Audio = audio with
             {

@@ -39,7 +39,7 @@ public sealed record KeyBinding(int VirtualKey, string Name)
         > 254 => false,
         // Modifiers are never bindable on their own.
         0x10 or 0x11 or 0x12 or 0x5B or 0x5C or 0x5D or // SHIFT CTRL ALT LWIN RWIN APPS
-        0x09 or 0x1B or // TAB ESCAPE
+        0x09 or VkEscape or // TAB ESCAPE
         0xA0 or 0xA1 or 0xA2 or 0xA3 or 0xA4 or 0xA5 or // LSHIFT RSHIFT LCTRL RCTRL LALT RALT
             0x14 or 0x90 or 0x91 => false, // CAPSLOCK NUMLOCK SCROLL — visible-state keys
         _ => true,

@@ -12,8 +12,8 @@ public static partial class VideoSubtypes
     public static readonly Guid Yuy2 = FromFourCc("YUY2");
     public static readonly Guid Mjpg = FromFourCc("MJPG");
     public static readonly Guid H264 = FromFourCc("H264");
-    public static readonly Guid Rgb32 = FromFormatCode(22);
-    public static readonly Guid Argb32 = FromFormatCode(21);
+    public static readonly Guid Rgb32 = FromFormatCode(D3DFmtRgb32);
+    public static readonly Guid Argb32 = FromFormatCode(D3DFmtArgb32);
 
     // DirectX format codes for the uncompressed RGB subtypes.
     private const uint D3DFmtRgb24 = 20;
