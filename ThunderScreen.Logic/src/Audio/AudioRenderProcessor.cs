@@ -128,7 +128,6 @@ public sealed class AudioRenderProcessor
         // For example, 960 frames at 48 kHz give 960 / 48 = 20 ms.
         var levelMs = available / _inputFramesPerMs;
         Interlocked.Exchange(ref _levelMicroseconds, (long)(levelMs * 1000.0));
-        bool hardResync;
         // A jump chosen in the previous cycle is carried out before anything else reads the level.
         switch (_pendingJump)
         {
@@ -176,7 +175,7 @@ public sealed class AudioRenderProcessor
         }
 
         // Level too far from the target in either direction: resync in the next cycle instead of correcting the rate.
-        hardResync = false;
+        var hardResync = false;
         if (levelMs - targetMs > _drift.HardResyncMs)
         {
             _pendingJump = PendingJump.Skip;

@@ -39,10 +39,9 @@ public sealed record AudioMixFormat(
 {
     public override string ToString()
     {
-        var culture = CultureInfo.InvariantCulture;
         // Invariant culture keeps the rate free of group separators, e.g. "48000 Hz · 2 ch ·
         // 32-bit float".
-        return string.Create(culture,
+        return string.Create(CultureInfo.InvariantCulture,
             $"{SampleRate} Hz · {Channels} ch · {BitsPerSample}-bit {Encoding}");
     }
 }
