@@ -13,7 +13,7 @@ namespace ThunderScreen.Logic.Rendering;
 /// must never stretch to absorb load.
 /// </para>
 /// <para>
-/// Pure and standalone (no Win32), following <see cref="CaptureRing"/>: the ring holds the newest
+/// Pure and standalone (no Win32), beside the renderer's ring of delay textures: the ring holds the newest
 /// frames, and this class turns the arrival times it keeps into a per-refresh choice. Where there
 /// is no delay — the default — the caller does not consult it and every refresh keeps the newest
 /// frame.
