@@ -210,9 +210,9 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
             return;
         }
 
-        // 0x1 | 0x2: MF_SOURCE_READERF_ERROR | MF_SOURCE_READERF_ENDOFSTREAM; without an
-        // HRESULT of its own this is reported as MF_E_VIDEO_RECORDING_DEVICE_INVALIDATED.
-        if (hresult < 0 || (flags & 0x3u) != 0)
+        // Error or end of stream; without an HRESULT of its own this is reported as
+        // MF_E_VIDEO_RECORDING_DEVICE_INVALIDATED.
+        if (hresult < 0 || (flags & (SourceReaderFlags.Error | SourceReaderFlags.EndOfStream)) != 0)
         {
             // With an error flag but a success HRESULT, the device is reported as invalidated so
             // the caller still gets a failing code.
@@ -220,8 +220,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
             return;
         }
 
-        // 0x20: MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED
-        if ((flags & 0x20u) != 0)
+        if ((flags & SourceReaderFlags.CurrentMediaTypeChanged) != 0)
         {
             _counters.MediaTypeChanges.Increment();
             // Coalesces bursts: only the first flag queues a check until that check clears the
