@@ -215,7 +215,7 @@ public sealed class VideoProjection : IVideoProjection
             foreach (var issue in formats.Issues) Logger.Warning("Format enumeration issue for {Device}: {Issue}", request.Device.Name, issue);
             var selection = FormatSelector.Select(formats.Items, request.Format);
             // The exception carries the Media Foundation HRESULT for an unsupported media type.
-            var format = selection.Format ?? throw new FormatNotSupportedException(DeviceKind.VideoCapture, unchecked((int)0xC00D36B4), "The device has no format ThunderScreen can display.", request.Device.Name);
+            var format = selection.Format ?? throw new FormatNotSupportedException(DeviceKind.VideoCapture, HResults.MF_E_INVALIDMEDIATYPE, "The device has no format ThunderScreen can display.", request.Device.Name);
             if (selection.FellBackToAutomatic)
                 Logger.Warning("Requested format is gone; using automatic selection {Format}", format);
 

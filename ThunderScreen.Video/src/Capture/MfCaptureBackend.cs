@@ -177,7 +177,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
             {
                 _source.Shutdown();
             }
-            catch (Exception e) when (e.HResult == unchecked((int)0xC00D3E85))
+            catch (Exception e) when (e.HResult == HResults.MF_E_SHUTDOWN)
             {
                 // MF_E_SHUTDOWN: the source is already shut down. Nothing to report.
             }
@@ -216,7 +216,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
         {
             // With an error flag but a success HRESULT, the device is reported as invalidated so
             // the caller still gets a failing code.
-            ReportFailure(hresult < 0 ? hresult : unchecked((int)0xC00D3EA2), flags);
+            ReportFailure(hresult < 0 ? hresult : HResults.MF_E_VIDEO_RECORDING_DEVICE_INVALIDATED, flags);
             return;
         }
 
@@ -409,7 +409,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
             or VideoSubtype.Rgb32))
         {
             throw new FormatNotSupportedException(DeviceKind.VideoCapture,
-                unchecked((int)0xC00D36B4),
+                HResults.MF_E_INVALIDMEDIATYPE,
                 $"Unexpected output subtype {VideoSubtypes.GetDisplayName(subtypeGuid)}",
                 _deviceName);
         }
@@ -536,8 +536,8 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
             catch (Exception e)
             {
                 // E_FAIL is reported as MF_E_INVALIDMEDIATYPE; no other format is tried.
-                int code = e.HResult == unchecked((int)0x80004005)
-                    ? unchecked((int)0xC00D36B4)
+                int code = e.HResult == HResults.E_FAIL
+                    ? HResults.MF_E_INVALIDMEDIATYPE
                     : e.HResult;
                 throw HResultMapper.ToException(code, DeviceKind.VideoCapture,
                     DeviceOperation.Open, device.Name, e);
@@ -602,14 +602,14 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
                     // Reached when the first video stream offers no match: no later stream is
                     // tried.
                     throw new FormatNotSupportedException(DeviceKind.VideoCapture,
-                        unchecked((int)0xC00D36B4),
+                        HResults.MF_E_INVALIDMEDIATYPE,
                         $"Format {format} is not offered by the device anymore",
                         _deviceName);
                 }
             }
 
             throw new FormatNotSupportedException(DeviceKind.VideoCapture,
-                unchecked((int)0xC00D36B4),
+                HResults.MF_E_INVALIDMEDIATYPE,
                 "The device has no video stream", _deviceName);
         }
         catch (SharpGen.Runtime.SharpGenException e)

@@ -137,9 +137,8 @@ public sealed class MfVideoDeviceEnumerator : IVideoDeviceEnumerator
                 {
                     type = reader.GetNativeMediaType(SourceReaderIndex.FirstVideoStream, index);
                 }
-                catch (SharpGen.Runtime.SharpGenException e) when (e.HResult == unchecked((int)0xC00D36B9))
+                catch (SharpGen.Runtime.SharpGenException e) when (e.HResult == HResults.MF_E_NO_MORE_TYPES)
                 {
-                    // MF_E_NO_MORE_TYPES
                     break;
                 }
                 catch (Exception e)
@@ -184,7 +183,7 @@ public sealed class MfVideoDeviceEnumerator : IVideoDeviceEnumerator
                 {
                     source.Shutdown();
                 }
-                catch (Exception e) when (e.HResult == unchecked((int)0xC00D3E85))
+                catch (Exception e) when (e.HResult == HResults.MF_E_SHUTDOWN)
                 {
                     // MF_E_SHUTDOWN: the reader above already shut the shared source down.
                     Logger.Debug("Media source of {Device} was already shut down by the source reader",
