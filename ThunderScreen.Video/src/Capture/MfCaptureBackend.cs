@@ -107,7 +107,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
 
         // The initial read; every following one is issued from the async callback.
         int hr = NativeCom.SourceReaderReadSampleAsync(reader.NativePointer,
-            unchecked((uint)SourceReaderIndex.FirstVideoStream));
+            NativeCom.MfSourceReaderFirstVideoStream);
         if (hr < 0)
         {
             throw HResultMapper.ToException(hr, DeviceKind.VideoCapture,
@@ -138,7 +138,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
             // Flush is asynchronous; completion arrives as OnFlush, which sets _flushed. Pending
             // reads are cancelled, so no more samples are pushed after this returns successfully.
             int hr = NativeCom.SourceReaderFlush(reader.NativePointer,
-                unchecked((uint)SourceReaderIndex.AllStreams));
+                NativeCom.MfSourceReaderAllStreams);
             if (hr < 0)
             {
                 Logger.Warning("IMFSourceReader.Flush failed: {HResult}", HResultFormatter.Format(hr));
@@ -260,7 +260,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
         }
 
         int hr = NativeCom.SourceReaderReadSampleAsync(reader.NativePointer,
-            unchecked((uint)SourceReaderIndex.FirstVideoStream));
+            NativeCom.MfSourceReaderFirstVideoStream);
         if (hr < 0)
         {
             // Callback threads must not throw — the failure travels through the event.
