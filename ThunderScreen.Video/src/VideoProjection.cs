@@ -6,6 +6,7 @@ using ThunderScreen.Logic.Devices;
 using ThunderScreen.Logic.Errors;
 using ThunderScreen.Logic.Input;
 using ThunderScreen.Logic.Recovery;
+using ThunderScreen.Logic.Settings;
 using ThunderScreen.Logic.Rendering;
 using ThunderScreen.Logic.Stats;
 using ThunderScreen.Logic.Threading;
@@ -65,7 +66,7 @@ public sealed class VideoProjection : IVideoProjection
     private int _statsPublications;
     private string _activeFormat = "—", _colorSpace = "—", _adapter = "—";
     private VideoPipelineStats _lastStats = new();
-    private int _fullscreenKey = 122;
+    private int _fullscreenKey = KeyBinding.DefaultFullscreen.VirtualKey;
 
     /// <summary>Settings the renderer reads each frame. Written once; the fields are individually atomic.</summary>
     public LiveVideoSettings Live { get; } = new();

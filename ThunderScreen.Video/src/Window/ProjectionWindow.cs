@@ -5,6 +5,7 @@ using ThunderScreen.Core.Video;
 using ThunderScreen.Logic.Errors;
 using ThunderScreen.Logic.Input;
 using ThunderScreen.Logic.Devices;
+using ThunderScreen.Logic.Settings;
 using ThunderScreen.Video.Native;
 namespace ThunderScreen.Video.Window;
 public sealed partial class ProjectionWindow : IDisposable
@@ -34,7 +35,7 @@ public sealed partial class ProjectionWindow : IDisposable
     NativeDisplay.Rect _savedRect;
     bool _cursorHidden;
     long _lastMouseActivityTicks;
-    int _fullscreenKey = 0x7A;   // F11 default
+    int _fullscreenKey = KeyBinding.DefaultFullscreen.VirtualKey;
     IntPtr _lastMousePosition = -1;
     PixelRect _targetBounds, _targetWorkArea;
     IReadOnlyList<ContextMenuItem>? _pendingMenu;
@@ -288,7 +289,7 @@ public sealed partial class ProjectionWindow : IDisposable
                     if (((long)lParam & (1 << 30)) == 0) ApplyFullscreen(!IsFullscreen);
                     return 0;
                 }
-                if (vk == 0x1B && IsFullscreen)   // Esc leaves fullscreen and is not forwarded while fullscreen
+                if (vk == HotkeyMap.VkEscape && IsFullscreen)   // Esc leaves fullscreen and is not forwarded while fullscreen
                 {
                     ApplyFullscreen(false);
                     return 0;
