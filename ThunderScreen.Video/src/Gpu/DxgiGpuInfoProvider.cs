@@ -197,7 +197,7 @@ public sealed class DxgiGpuInfoProvider : IGpuInfoProvider
                         var rect = desc.DesktopCoordinates;
                         outputs.Add(new GpuOutputInfo(
                             desc.DeviceName,
-                            PixelRect.FromEdges((int)rect.Left, (int)rect.Top, (int)rect.Right, (int)rect.Bottom),
+                            PixelRect.FromEdges(rect.Left, rect.Top, rect.Right, rect.Bottom),
                             desc.AttachedToDesktop));
                     }
                     catch (Exception ex)

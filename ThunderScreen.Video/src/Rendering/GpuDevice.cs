@@ -97,8 +97,7 @@ public sealed class GpuDevice : IDisposable
             {
                 // Converting through Result reads the HRESULT; a throw is turned into its HRESULT
                 // so this getter never throws.
-                D3DResult reason = Device.DeviceRemovedReason;
-                return reason.Code;
+                return Device.DeviceRemovedReason.Code;
             }
             catch (Exception exception)
             {
