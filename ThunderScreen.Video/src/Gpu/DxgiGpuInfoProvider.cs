@@ -16,9 +16,6 @@ namespace ThunderScreen.Video.Gpu;
 /// </summary>
 public sealed class DxgiGpuInfoProvider : IGpuInfoProvider
 {
-    // DXGI_ADAPTER_FLAG: a set SOFTWARE bit means this is the WARP or reference rasterizer.
-    private const int DXGI_ADAPTER_FLAG_SOFTWARE = 0x2;
-
     // IDXGIDevice interface ID; CheckInterfaceSupport with it reports the user-mode driver version.
     private static readonly Guid IdxgiDeviceIid =
         new("54ec77fa-1377-44e6-8c32-88fd5f44c84c");
@@ -134,7 +131,8 @@ public sealed class DxgiGpuInfoProvider : IGpuInfoProvider
         {
             DedicatedVideoMemoryBytes = desc.DedicatedVideoMemory,
             SharedSystemMemoryBytes = desc.SharedSystemMemory,
-            IsSoftware = ((int)desc.Flags & DXGI_ADAPTER_FLAG_SOFTWARE) != 0,
+            // DXGI_ADAPTER_FLAG: a set SOFTWARE bit means this is the WARP or reference rasterizer.
+            IsSoftware = (desc.Flags & AdapterFlags.Software) != 0,
             // The 64-bit adapter LUID, reported as two hex halves.
             Luid = string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{desc.Luid.HighPart:X8}:{desc.Luid.LowPart:X8}"),
             DriverVersion = ReadDriverVersion(adapter, context, issues),
