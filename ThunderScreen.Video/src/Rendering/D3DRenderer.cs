@@ -50,9 +50,9 @@ internal sealed class D3DRenderer : IDisposable
     private ID3D11PixelShader? _rgbShader;
     private readonly ID3D11ShaderResourceView[] _nullViews = new ID3D11ShaderResourceView[2];
 
-    // Video delay (ADR-002/§11.6): conversión única en la cadena de entrada; en
-    // cada vsync se elige entre seguir capturando o mostrar una imagen vencida,
-    // nunca una nueva (§11.7).
+    // Video delay: a single conversion on the way in; at each vsync the choice is
+    // between going on capturing and showing an image whose delay is over,
+    // never a fresh one.
     private DelaySchedule? _delaySchedule;
     private ID3D11Texture2D[] _delayTextures = [];
     private ID3D11RenderTargetView[] _delayTargets = [];
