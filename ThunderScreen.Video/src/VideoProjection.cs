@@ -19,13 +19,13 @@ using ThunderScreen.Video.Window;
 namespace ThunderScreen.Video;
 
 /// <summary>
-/// Composition root of the video pipeline (ADR-002, ADR-003, ADR-006, ADR-009).
-/// Owns the window, the GPU device, the mailbox (ADR-010), the capture backend and the renderer,
+/// Composition root of the video pipeline.
+/// Owns the window, the GPU device, the mailbox, the capture backend and the renderer,
 /// and runs their lifetimes on one MTA thread.
 ///
 /// <para>
 /// Recovery tears the old pipeline down and then builds <b>complete new</b> objects for it
-/// (the GPU device too when its adapter may be gone). No pipeline is ever resurrected (ADR-009).
+/// (the GPU device too when its adapter may be gone). No pipeline is ever resurrected.
 /// </para>
 /// </summary>
 public sealed class VideoProjection : IVideoProjection
@@ -156,7 +156,7 @@ public sealed class VideoProjection : IVideoProjection
             _request = request;
             _budget.Reset();
 
-            // Window first (ADR-003): the SwapChain needs its HWND
+            // Window first: the SwapChain needs its HWND
             _window = ProjectionWindow.Create("ThunderScreen — " + request.Device.Name.Trim(), DefaultClientWidth, DefaultClientHeight, request.Monitor);
             // Read after Create so a key set by another thread while the window was being built is
             // not lost.
@@ -200,9 +200,9 @@ public sealed class VideoProjection : IVideoProjection
 
     /// <summary>
     /// Creates every pipeline component for the current <see cref="_request"/> and starts it.
-    /// With <paramref name="createGpu"/>=false the existing GPU device is kept (ADR-009) and only
+    /// With <paramref name="createGpu"/>=false the existing GPU device is kept and only
     /// its adapter is checked against the current monitor: when they differ the renderer's DXGI
-    /// calls would fail randomly (ADR-006), so the GPU is recreated even for a capture-only restart.
+    /// calls would fail randomly, so the GPU is recreated even for a capture-only restart.
     /// Throws on failure; the caller tears down.
     /// </summary>
     private bool BuildPipeline(bool createGpu)
@@ -331,7 +331,7 @@ public sealed class VideoProjection : IVideoProjection
         Step("renderer stop", () => _renderer?.Stop());
         // Draining releases the COM samples still held in the mailbox slots through ClearFrame,
         // before the capture backend that produced them is disposed.
-        Step("mailbox drain", () => _mailbox?.Drain());   // samples may reference textures (ADR-011)
+        Step("mailbox drain", () => _mailbox?.Drain());   // samples may reference textures
 
         if (_window is not null && _renderer is not null)
             _window.Resized -= _renderer.RequestResize;
@@ -372,17 +372,17 @@ public sealed class VideoProjection : IVideoProjection
 
     private void OnWindowContextMenuCommand(int id) => ContextMenuCommand?.Invoke(id);
 
-    // ---- pipeline failure & recovery (ADR-009) ----------------------------
+    // ---- pipeline failure & recovery --------------------------------------
 
     /// <summary>
     /// Called from the pipeline's threads. Marshals to an MTA thread, which decides on the recovery
-    /// and builds complete new objects, never a resurrection (ADR-009).
+    /// and builds complete new objects, never a resurrection.
     /// </summary>
     private void OnPipelineEvent(int generation, PipelineFailure failure, Exception? error)
         => MtaThread.Run(() => HandlePipelineEvent(generation, failure, error), "VideoProjection.Recover");
 
     /// <summary>
-    /// The window moved to another monitor (ADR-006): if that monitor belongs to another adapter
+    /// The window moved to another monitor: if that monitor belongs to another adapter
     /// than the GPU device, the renderer swap chain cannot be recreated on it — the DXGI factory
     /// that owns it is bound to the old adapter. Rebuild with a fresh device instead.
     /// </summary>
@@ -480,7 +480,7 @@ public sealed class VideoProjection : IVideoProjection
         FailCore(mapped);
     }
 
-    /// <summary>Stops everything and leaves the pipeline in an unrecoverable state (ADR-002).</summary>
+    /// <summary>Stops everything and leaves the pipeline in an unrecoverable state.</summary>
     private void FailCore(Exception error)
     {
         SetState(VideoProjectionState.Stopping);
@@ -490,7 +490,7 @@ public sealed class VideoProjection : IVideoProjection
 
     /// <summary>
     /// Device unplugged while we run: keep the window with an informative last frame, and poll for
-    /// the device coming back (ADR-009 / DESIGN-014 — the projection remains open).
+    /// the device coming back (the projection remains open).
     /// </summary>
     private void EnterReconnecting(Exception? error)
     {
@@ -616,7 +616,7 @@ public sealed class VideoProjection : IVideoProjection
         Volatile.Write(ref _lastStats, new VideoPipelineStats());
     }
 
-    /// <summary>Computes one statistics sample per second and publishes it (DESIGN-015).</summary>
+    /// <summary>Computes one statistics sample per second and publishes it.</summary>
     private void PublishStats()
     {
         try

@@ -18,7 +18,7 @@ namespace ThunderScreen.Video.Rendering;
 
 /// <summary>
 /// Presents the latest captured video into the projection window with a flip-model
-/// swap chain ordered by the waitable object (architecture §11.6).
+/// swap chain ordered by the waitable object.
 /// </summary>
 internal sealed class D3DRenderer : IDisposable
 {
@@ -72,7 +72,7 @@ internal sealed class D3DRenderer : IDisposable
 
     public event Action<Exception>? Failed;
 
-    /// <summary>How frames reach the GPU: GpuDxgi, GpuCopy, CpuCopy or a mix (§18.3).</summary>
+    /// <summary>How frames reach the GPU: GpuDxgi, GpuCopy, CpuCopy or a mix.</summary>
     public string UploadPathDescription
     {
         get
@@ -158,7 +158,7 @@ internal sealed class D3DRenderer : IDisposable
         }
     }
 
-    /// <summary>Stops rendering and the capture chain (black frame on exit, §12.3).</summary>
+    /// <summary>Stops rendering and the capture chain (black frame on exit).</summary>
     public void Stop()
     {
         try
@@ -236,7 +236,7 @@ internal sealed class D3DRenderer : IDisposable
         _resize.Dispose();
     }
 
-    // Safe-Dispose discipline (§9.4): releasing must not mask the path that fails.
+    // Safe-Dispose discipline: releasing must not mask the path that fails.
     private static void SafeDispose(IDisposable? disposable)
     {
         try
@@ -288,7 +288,7 @@ internal sealed class D3DRenderer : IDisposable
 
         using var created = _gpu.Factory.CreateSwapChainForHwnd(_gpu.Device, _window.Handle, description);
         _swapChain = created.QueryInterface<IDXGISwapChain2>();
-        // One queued frame: low latency and even pacing (§11.6).
+        // One queued frame: low latency and even pacing.
         _swapChain.MaximumFrameLatency = 1;
         _frameLatencyHandle = _swapChain.FrameLatencyWaitableObject;
         _gpu.Factory.MakeWindowAssociation(_window.Handle, WindowAssociationFlags.IgnoreAltEnter);
@@ -378,7 +378,7 @@ internal sealed class D3DRenderer : IDisposable
         // The copy below samples the full frame, because delay slots are stored at source size.
         WriteConstants(_constants!, shaderParams);
 
-        // Same conversion for the delay chain, sampling the whole slot (ADR-002).
+        // Same conversion for the delay chain, sampling the whole slot.
         shaderParams.UvX = 0f;
         shaderParams.UvY = 0f;
         shaderParams.UvWidth = 1f;
@@ -554,7 +554,7 @@ internal sealed class D3DRenderer : IDisposable
             {
                 // Without inputs the thread sleeps on _stop / PublishedEvent / _resize
                 // (never polls). With a delay pending, it also wakes at the next
-                // due instant; that wakeup carries no information (ADR-002/091_r).
+                // due instant; that wakeup carries no information.
                 int timeoutMs = 250;
                 // The wait timeout normally caps at 250 ms; with delayed frames pending it shrinks
                 // to the time until the next one is due, plus 1 ms so the wait ends after the due
@@ -614,7 +614,7 @@ internal sealed class D3DRenderer : IDisposable
 
                 // With a delay the fresh frame goes into the buffer (converted
                 // once), then the chain shows what is already overdue; without
-                // one the fresh frame is shown directly (§11.6).
+                // one the fresh frame is shown directly.
                 bool delayed = _delaySchedule is not null;
                 bool hasPresentContent = frame is not null;
                 if (delayed)
