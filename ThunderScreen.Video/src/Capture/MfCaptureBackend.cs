@@ -574,10 +574,10 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
             // Only the first video stream is used; any later video stream is never considered.
             for (int stream = 0; stream < descriptor.StreamDescriptorCount; stream++)
             {
-                descriptor.GetStreamDescriptorByIndex(stream, out _, out IMFStreamDescriptor stream_descriptor);
-                using (stream_descriptor)
+                descriptor.GetStreamDescriptorByIndex(stream, out _, out IMFStreamDescriptor streamDescriptor);
+                using (streamDescriptor)
                 {
-                    using IMFMediaTypeHandler typeHandler = stream_descriptor.MediaTypeHandler;
+                    using IMFMediaTypeHandler typeHandler = streamDescriptor.MediaTypeHandler;
                     if (typeHandler.MajorType != MediaTypeGuids.Video)
                     {
                         continue;
