@@ -292,7 +292,7 @@ internal sealed class MfCaptureBackend : IVideoCaptureBackend, ISourceReaderSink
 
     private static ulong Pack(uint high, uint low)
     {
-        // Inverse of ReadPair: Pack(30, 1) yields 0x000000010000001E... high part shifted left 32,
+        // Inverse of ReadPair: Pack(30, 1) yields 0x0000001E00000001, the high part shifted left 32,
         // so 30 ends up in the upper word.
         return ((ulong)high << 32) | low;
     }
