@@ -545,7 +545,7 @@ internal sealed class D3DRenderer : IDisposable
         nint mmcss = NativeMmcss.Enter("Games");
         Logger.Information("Render thread started (MMCSS {Mmcss})", mmcss != 0 ? "Games" : "unavailable");
         bool present = true;
-        long nextReport = 0;
+        long lastReport = 0;
         bool firstFrame = false;
         bool firstFramePresented = false;
         try
@@ -677,9 +677,9 @@ internal sealed class D3DRenderer : IDisposable
                         break;
                     }
                     long now = Stopwatch.GetTimestamp();
-                    if (Stopwatch.GetElapsedTime(nextReport, now) > TimeSpan.FromSeconds(1))
+                    if (Stopwatch.GetElapsedTime(lastReport, now) > TimeSpan.FromSeconds(1))
                     {
-                        nextReport = now;
+                        lastReport = now;
                         Logger.Warning("Present failed: {HResult}", HResultFormatter.Format(hr));
                     }
                 }
