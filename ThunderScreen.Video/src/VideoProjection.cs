@@ -635,7 +635,6 @@ public sealed class VideoProjection : IVideoProjection
             long latencyMax = _counters.TakeLatencyMax();
             long lastFrameTicks = _counters.LastFrameTicks;
             long dropped = _mailbox?.DroppedCount ?? 0;
-            var window = _window;
 
             var stats = new VideoPipelineStats
             {
@@ -647,7 +646,7 @@ public sealed class VideoProjection : IVideoProjection
                 DroppedPerSecond = (dropped - _lastDropped) / seconds,
                 LatencyP95Ms = _latency.Percentile(95.0) * 1000.0 / Stopwatch.Frequency,
                 VSync = Live.PresentMode == PresentMode.VSync,
-                Fullscreen = window?.IsFullscreen ?? false
+                Fullscreen = _window?.IsFullscreen ?? false
             };
             stats = stats with
             {
