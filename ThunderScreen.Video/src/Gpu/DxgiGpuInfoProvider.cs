@@ -274,10 +274,9 @@ public sealed class DxgiGpuInfoProvider : IGpuInfoProvider
             catch (Exception ex)
             {
                 // E_FAIL means the format is not supported; any other failure leaves it unknown.
-                const int EFail = unchecked((int)0x80004005);
                 // Only E_FAIL counts as a definite "no"; any other HRESULT leaves NV12 unknown and
                 // is recorded as an issue.
-                nv12Shader = ex.HResult == EFail ? false : null;
+                nv12Shader = ex.HResult == HResults.E_FAIL ? false : null;
                 if (nv12Shader == null)
                 {
                     issues.Add(EnumerationIssue.FromException($"{context} NV12 check", ex));
