@@ -249,7 +249,7 @@ public sealed partial class ProjectionWindow : IDisposable
         switch (msg)
         {
             case NativeWindow.WmEraseBkgnd:
-                return 1;   // the graph owns the whole client: nothing to erase
+                return 1;   // the swap chain owns the whole client: nothing to erase
             case NativeWindow.WmPaint:
                 // Validating the region stops Windows from sending WM_PAINT again for it.
                 NativeWindow.ValidateRect(hwnd, IntPtr.Zero);
