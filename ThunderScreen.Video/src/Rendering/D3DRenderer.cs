@@ -72,7 +72,7 @@ internal sealed class D3DRenderer : IDisposable
 
     public event Action<Exception>? Failed;
 
-    /// <summary>How frames reach the GPU: GpuDxgi, GpuCopy, CpuCopy or a mix.</summary>
+    /// <summary>How frames reach the GPU: as DXGI textures, as CPU copies or a mix of both.</summary>
     public string UploadPathDescription
     {
         get
@@ -158,7 +158,7 @@ internal sealed class D3DRenderer : IDisposable
         }
     }
 
-    /// <summary>Stops rendering and the capture chain (black frame on exit).</summary>
+    /// <summary>Stops the render thread, waiting up to 3 s for it to end.</summary>
     public void Stop()
     {
         try
