@@ -3,7 +3,7 @@ using ThunderScreen.Logic.Errors;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using D3DResult = SharpGen.Runtime.Result;
+using SharpGen.Runtime;
 using Vortice.MediaFoundation;
 
 namespace ThunderScreen.Video.Rendering;
@@ -118,7 +118,7 @@ public sealed class GpuDevice : IDisposable
 
             ID3D11Device? device;
             ID3D11DeviceContext? context;
-            D3DResult created = D3D11.D3D11CreateDevice(
+            Result created = D3D11.D3D11CreateDevice(
                 adapter,
                 DriverType.Unknown,
                 DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport,
@@ -156,7 +156,7 @@ public sealed class GpuDevice : IDisposable
                 manager = MediaFactory.MFCreateDXGIDeviceManager();
                 // Binds the manager to this very device, so MF textures can be copied into the
                 // render device's textures.
-                D3DResult reset = manager.ResetDevice(device);
+                Result reset = manager.ResetDevice(device);
                 if (reset.Failure)
                 {
                     Logger.Warning("IMFDXGIDeviceManager.ResetDevice failed: {HResult}; capture will use CPU buffers", HResultFormatter.Format(reset.Code));
