@@ -398,7 +398,7 @@ public sealed class VideoProjection : IVideoProjection
             // rebuild.
             if (luid != 0 && _gpu is { } gpu && gpu.AdapterLuid != 0 && luid != gpu.AdapterLuid)
             {
-                Logger.Information("The projection moved to a monitor on another adapter; recreating the renderer (ADR-009)");
+                Logger.Information("The projection moved to a monitor on another adapter; recreating the renderer");
                 HandlePipelineEvent(generation, PipelineFailure.AdapterChanged, error: null);
             }
         }, "VideoProjection.Monitor");
