@@ -92,9 +92,9 @@ public sealed class HermiteResampler
         var v = x0 - x1;
         var w = c + v;
         var a = w + v + (x2 - x0) * 0.5f;
-        var b_neg = w + a;
+        var bNeg = w + a;
 
         // With t = 0 this gives x0 exactly, so a phase of zero reproduces the input sample.
-        return (((a * t) - b_neg) * t + c) * t + x0;
+        return (((a * t) - bNeg) * t + c) * t + x0;
     }
 }
