@@ -238,8 +238,8 @@ public sealed class GpuDevice : IDisposable
                     using var dxgiOutput = candidateOutput;
                     if (dxgiOutput.Description.Monitor == monitor)
                     {
-                        // keep this adapter; the device must live on the adapter that drives it
-                        // keep: transfer ownership of the matching adapter to the caller
+                        // The device must live on the adapter that drives the monitor; ownership of
+                        // this adapter passes to the caller.
                         keep = true;
                         // The saved fallback is no longer needed once a real match is found.
                         firstAdapter?.Dispose();
