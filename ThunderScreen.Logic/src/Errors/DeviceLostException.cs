@@ -3,7 +3,7 @@ namespace ThunderScreen.Logic.Errors;
 /// <summary>
 /// The device was disconnected, replugged, or otherwise invalidated.
 /// </summary>
-/// <remarks>Consumed by the polling loop, which treats loss as expected rather than exceptional; the startup falls back to NoVideo rather than throwing.</remarks>
+/// <remarks>Consumed by the polling loop, which treats loss as expected rather than exceptional; the video projection and the audio engine go to Reconnecting and wait for the device rather than fail.</remarks>
 public sealed class DeviceLostException : DeviceException
 {
     /// <inheritdoc cref="DeviceException()"/>
