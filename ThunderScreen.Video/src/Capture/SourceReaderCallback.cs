@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using ThunderScreen.Logic.Errors;
 using ThunderScreen.Video.Native;
 
 namespace ThunderScreen.Video.Capture;
@@ -10,9 +11,6 @@ namespace ThunderScreen.Video.Capture;
 /// </summary>
 internal sealed partial class SourceReaderCallback : IDisposable
 {
-    private const int ENoInterface = unchecked((int)0x80004002);
-    private const int EPointer = unchecked((int)0x80004003);
-
     private nint _pointer;
 
     public unsafe SourceReaderCallback(ISourceReaderSink sink)
@@ -47,7 +45,7 @@ internal sealed partial class SourceReaderCallback : IDisposable
     {
         if (result == null)
         {
-            return EPointer;
+            return HResults.E_POINTER;
         }
 
         if (*iid == NativeCom.IidIUnknown || *iid == NativeCom.IidIMFSourceReaderCallback || *iid == NativeCom.IidIAgileObject)
@@ -60,7 +58,7 @@ internal sealed partial class SourceReaderCallback : IDisposable
         }
 
         *result = null;
-        return ENoInterface;
+        return HResults.E_NOINTERFACE;
     }
 
     [UnmanagedCallersOnly]
